@@ -113,7 +113,7 @@ namespace Terraform.Patches
                 else
                 {
                     // Trigger vanilla rebuild
-                    hm.Poke(false, false);
+                    hm.Poke(false);
                     count++;
                 }
             }
@@ -516,7 +516,7 @@ namespace Terraform.Patches
 
         private static bool OpensToSurface(DigMode mode)
         {
-            return mode == DigMode.OpenHole || mode == DigMode.OpenHoleDeepen;
+            return mode == DigMode.Surface || mode == DigMode.OpenHoleDeepen;
         }
 
         // True when a surface-opening dig at or below y=29 reaches into the tile.

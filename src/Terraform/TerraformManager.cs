@@ -3,8 +3,6 @@ using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using Terraform.Assets;
-using Terraform.Block;
-using Terraform.Core;
 using Terraform.Network;
 using Terraform.Water;
 using UnityEngine;
@@ -501,7 +499,7 @@ namespace Terraform.Patches
             {
                 foreach (DigRecord rec in history)
                 {
-                    if (rec.Mode == DigMode.Erase)
+                    if (rec.Mode == DigMode.Surface)
                     {
                         erases++;
                     }

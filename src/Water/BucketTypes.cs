@@ -26,3 +26,11 @@ internal struct WaterStreamCell
     public float FloorY;
     public int Strength;
 }
+
+internal struct WaterStreamFall
+{
+    public int X;
+    public int Z;
+    public float TopY;
+    public float BottomY;
+}

@@ -263,13 +263,13 @@ namespace Terraform.Water
             Holders[bucket] = sender;
             if (!Buckets.TryGetValue(bucket, out var has)) { Notify(bucket, BucketOutcome.Synced); return; }
 
-            var pour = action == (int)BucketAction.PlaceWater || action == (int)BucketAction.NaturalPour;
+            var pour = action == (int)BucketAction.Pour || action == (int)BucketAction.NaturalPour;
             var amount = pour
                 ? has - Reserved(bucket, true)
                 : BucketWaterMath.Capacity - has - Reserved(bucket, false);
             if (amount <= 0.001f)
             {
-                Notify(bucket, pour ? BucketOutcome.PourRefused : BucketOutcome.NoWaterAvailable);
+                Notify(bucket, pour ? BucketOutcome.Empty : BucketOutcome.Full);
                 return;
             }
 
@@ -342,8 +342,8 @@ namespace Terraform.Water
             LastSent.Remove(transfer.Nonce);
             // The bucket changes by exactly what was moved; moving nothing reports its own outcome.
             var outcome = transfer.Pour
-                ? (moved > 0f ? BucketOutcome.Poured : BucketOutcome.NothingPoured)
-                : (moved > 0f ? BucketOutcome.Filled : BucketOutcome.NoWaterHere);
+                ? (moved > 0f ? BucketOutcome.Poured : BucketOutcome.NowhereToSettle)
+                : (moved > 0f ? BucketOutcome.Filled : BucketOutcome.NoWater);
             if (Buckets.ContainsKey(transfer.Bucket)) Change(transfer.Bucket, transfer.Pour ? -moved : moved, outcome);
             _dirty = true;
         }

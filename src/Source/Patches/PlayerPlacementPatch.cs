@@ -1,6 +1,5 @@
 using HarmonyLib;
 using UnityEngine;
-using Terraform.Generation;
 using Terraform.Voxel;
 
 namespace Terraform.Patches

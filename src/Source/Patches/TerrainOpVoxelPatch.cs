@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Terraform.Generation;
 using Terraform.Voxel;
 
 namespace Terraform.Patches

@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using Terraform.Configs;
-using Terraform.VoxelMesh;
 using UnityEngine;
 using UnityEngine.AI;
 

@@ -6,7 +6,6 @@ using HarmonyLib;
 using UnityEngine;
 using Terraform;
 using Terraform.Network;
-using Terraform.Utils;
 using Debug = UnityEngine.Debug;
 
 namespace Terraform.Patches
@@ -918,7 +917,7 @@ namespace Terraform.Patches
                 return;
             }
 
-            data.Heightmap.Poke(0, false);
+            data.Heightmap.Poke(false);
             ClutterSystem.instance?.ResetGrass(
                 worldPos,
                 dugRadius * Mathf.Sqrt(2f) + 0.5f);

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Terraform.VoxelMesh;
 using UnityEngine;
 
 namespace Terraform.Patches

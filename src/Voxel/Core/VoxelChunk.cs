@@ -3,12 +3,12 @@ using System.IO;
 
 namespace Terraform.Voxel.Core
 {
-    public struct Voxel
+    public struct VoxelCell
     {
         public float Value; // signed distance
 
-        public static readonly Voxel Empty = new Voxel { Value = 1f };
-        public static readonly Voxel Solid = new Voxel { Value = -1f };
+        public static readonly VoxelCell Empty = new VoxelCell { Value = 1f };
+        public static readonly VoxelCell Solid = new VoxelCell { Value = -1f };
     }
 
     public class VoxelChunk
@@ -19,7 +19,7 @@ namespace Terraform.Voxel.Core
 
         private const int AlteredWords = (TOTAL + 63) / 64;
 
-        private readonly Voxel[] _voxels;
+        private readonly VoxelCell[] _voxels;
         // One bit per sample: true once the sample no longer matches the world's base noise.
         private readonly ulong[] _altered;
         // Solidity removed by writes within the chunk's own x/z cells since the last TakeSolidRemoved.
@@ -27,19 +27,19 @@ namespace Terraform.Voxel.Core
 
         public VoxelChunk()
         {
-            _voxels = new Voxel[TOTAL];
+            _voxels = new VoxelCell[TOTAL];
             _altered = new ulong[AlteredWords];
 
             // For a fresh chunk with no reference: treat everything as solid
             for (int i = 0; i < TOTAL; i++)
             {
-                _voxels[i] = Voxel.Solid;
+                _voxels[i] = VoxelCell.Solid;
             }
         }
 
-        public Voxel Get(int x, int y, int z)
+        public VoxelCell Get(int x, int y, int z)
         {
-            if (OutOfBounds(x, y, z)) return Voxel.Empty;
+            if (OutOfBounds(x, y, z)) return VoxelCell.Empty;
             return _voxels[Index(x, y, z)];
         }
 

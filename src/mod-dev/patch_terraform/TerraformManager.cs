@@ -30,7 +30,7 @@ namespace Terraform.Patches
 
             if (changed)
             {
-                lod.Poke(0, false);
+                lod.Poke(false);
             }
         }
 

@@ -1,0 +1,169 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Terraform.Network;
+using Terraform.Patches;
+
+namespace Terraform.Persistence
+{
+    // One chunk as an older Terraform saved it beside the world.
+    public sealed class ChunkPersistence
+    {
+        public float TerrainHeight;
+        public List<DigRecord> Digs = new List<DigRecord>();
+        public Dictionary<int, byte> UndergroundPaved;
+        // VoxelChunk.SerializeFull floats when VoxelDataIsFull, else one quantised byte per sample.
+        public byte[] VoxelData;
+        public bool VoxelDataIsFull;
+        // VoxelChunk.SerializeAltered bit words.
+        public byte[] AlteredBits;
+    }
+
+    // The legacy sidecar save, "<world db>.terraform", which zones on the world's ZDOs have replaced. It is read once and
+    // imported into zones, then moved aside. Little-endian BinaryWriter form:
+    //   "TFSC" magic, int version (1), int chunk count, then per chunk:
+    //   long key, float TerrainHeight,
+    //   int dig count, each dig as ZoneState.WriteDig,
+    //   int paved count, each as int key + byte value,
+    //   bool VoxelDataIsFull, int VoxelData length (-1 for none) + bytes,
+    //   int AlteredBits length (-1 for none) + bytes.
+    public static class TerraformPersistence
+    {
+        private static readonly byte[] Magic = { (byte)'T', (byte)'F', (byte)'S', (byte)'C' };
+        private const int FormatVersion = 1;
+        // Smallest encodings, used to reject counts the rest of the file cannot hold.
+        private const int DigSize = 9 * sizeof(float) + sizeof(byte) + sizeof(bool);
+        private const int PavedSize = sizeof(int) + sizeof(byte);
+        private const int MinChunkSize = sizeof(long) + sizeof(float) + 2 * sizeof(int) + sizeof(bool) + 2 * sizeof(int);
+
+        private static string SidecarPath()
+        {
+            string db = ZNet.instance != null ? ZNet.GetWorld()?.GetDBPath() : null;
+            return string.IsNullOrEmpty(db) ? null : Path.ChangeExtension(db, ".terraform");
+        }
+
+        public static Dictionary<long, ChunkPersistence> Load()
+        {
+            string path = SidecarPath();
+            if (path == null || !File.Exists(path)) return null;
+
+            try
+            {
+                using (var reader = new BinaryReader(File.OpenRead(path)))
+                {
+                    byte[] magic = reader.ReadBytes(Magic.Length);
+                    if (!magic.AsSpan().SequenceEqual(Magic))
+                        throw new InvalidDataException("not a Terraform sidecar");
+                    int version = reader.ReadInt32();
+                    if (version > FormatVersion || version < 1)
+                        throw new InvalidDataException($"version {version} is not readable by this Terraform (up to {FormatVersion})");
+
+                    int count = ReadCount(reader, MinChunkSize, "chunk");
+                    var chunks = new Dictionary<long, ChunkPersistence>(count);
+                    for (int i = 0; i < count; i++)
+                    {
+                        long key = reader.ReadInt64();
+                        var chunk = new ChunkPersistence { TerrainHeight = reader.ReadSingle() };
+                        int digs = ReadCount(reader, DigSize, "dig");
+                        for (int d = 0; d < digs; d++) chunk.Digs.Add(ZoneState.ReadDig(reader));
+                        int paved = ReadCount(reader, PavedSize, "paved");
+                        if (paved > 0) chunk.UndergroundPaved = new Dictionary<int, byte>(paved);
+                        for (int p = 0; p < paved; p++) chunk.UndergroundPaved[reader.ReadInt32()] = reader.ReadByte();
+                        chunk.VoxelDataIsFull = reader.ReadBoolean();
+                        chunk.VoxelData = ReadBlock(reader);
+                        chunk.AlteredBits = ReadBlock(reader);
+                        chunks[key] = chunk;
+                    }
+                    TerraformPlugin.Log.LogInfo($"[persist] read {chunks.Count} chunks from {path}");
+                    return chunks;
+                }
+            }
+            catch (Exception ex) when (ex is IOException || ex is InvalidDataException || ex is UnauthorizedAccessException)
+            {
+                TerraformPlugin.Log.LogError($"[persist] sidecar {path} unreadable, not imported: {ex.Message}");
+                return null;
+            }
+        }
+
+        // Terraform itself no longer writes sidecars: this lays down a legacy one, for tests and the example.
+        public static void Save(Dictionary<long, ChunkPersistence> chunks)
+        {
+            string path = SidecarPath();
+            if (path == null) throw new InvalidOperationException("no world to save a sidecar beside");
+
+            using (var writer = new BinaryWriter(File.Create(path)))
+            {
+                writer.Write(Magic);
+                writer.Write(FormatVersion);
+                writer.Write(chunks.Count);
+                foreach (KeyValuePair<long, ChunkPersistence> entry in chunks)
+                {
+                    ChunkPersistence chunk = entry.Value;
+                    writer.Write(entry.Key);
+                    writer.Write(chunk.TerrainHeight);
+                    writer.Write(chunk.Digs?.Count ?? 0);
+                    if (chunk.Digs != null)
+                        foreach (DigRecord dig in chunk.Digs) ZoneState.WriteDig(writer, dig);
+                    writer.Write(chunk.UndergroundPaved?.Count ?? 0);
+                    if (chunk.UndergroundPaved != null)
+                    {
+                        foreach (KeyValuePair<int, byte> kv in chunk.UndergroundPaved)
+                        {
+                            writer.Write(kv.Key);
+                            writer.Write(kv.Value);
+                        }
+                    }
+                    writer.Write(chunk.VoxelDataIsFull);
+                    WriteBlock(writer, chunk.VoxelData);
+                    WriteBlock(writer, chunk.AlteredBits);
+                }
+            }
+        }
+
+        // Moves an imported sidecar aside so the next start does not import it again over the zones.
+        public static void RetireImported()
+        {
+            string path = SidecarPath();
+            if (path == null || !File.Exists(path)) return;
+
+            string retired = path + ".imported";
+            try
+            {
+                File.Move(path, retired, true);
+                TerraformPlugin.Log.LogInfo($"[persist] sidecar imported into zones, moved to {retired}");
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                TerraformPlugin.Log.LogError($"[persist] could not move sidecar {path} aside: {ex.Message}");
+            }
+        }
+
+        private static int ReadCount(BinaryReader reader, int itemSize, string what)
+        {
+            int count = reader.ReadInt32();
+            if (count < 0) throw new InvalidDataException($"{what} count {count} is negative");
+            if (count > Remaining(reader) / itemSize) throw new InvalidDataException($"{what} count {count} is larger than the file");
+            return count;
+        }
+
+        private static byte[] ReadBlock(BinaryReader reader)
+        {
+            int length = reader.ReadInt32();
+            if (length == -1) return null;
+            if (length < 0) throw new InvalidDataException($"block length {length} is negative");
+            if (length > Remaining(reader)) throw new InvalidDataException($"block length {length} is larger than the file");
+            return reader.ReadBytes(length);
+        }
+
+        private static void WriteBlock(BinaryWriter writer, byte[] block)
+        {
+            writer.Write(block?.Length ?? -1);
+            if (block != null) writer.Write(block);
+        }
+
+        private static long Remaining(BinaryReader reader)
+        {
+            return reader.BaseStream.Length - reader.BaseStream.Position;
+        }
+    }
+}
