@@ -11,7 +11,7 @@ namespace Terraform.Example
 {
     // The host's part, and no more: a small world on the stand-ins, the plug-in loaded as BepInEx does, the game's
     // frames, and the player's inputs as command lines.
-    public sealed partial class ExampleWorld
+    public sealed partial class ExampleWorld : IDisposable
     {
         public const float FrameTime = 0.05f;
         public const float WaterLevel = 30f;
