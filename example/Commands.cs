@@ -122,6 +122,8 @@ namespace Terraform.Example
                 Vector3 d = drop.transform.position;
                 _output.WriteLine($"  drop: {drop.m_itemData.m_shared.m_name} x{drop.m_itemData.m_stack} at ({d.x:F1}, {d.y:F1}, {d.z:F1})");
             }
+            foreach (Water.PlacedWater water in UnityEngine.Object.FindObjectsByType<Water.PlacedWater>(FindObjectsSortMode.None))
+                _output.WriteLine($"  placed water at ({water.transform.position.x:F1}, {water.transform.position.z:F1}) level={Water.PlacedWater.GetLevel(water.transform.position):F2}");
             _output.WriteLine($"  messages: {string.Join(" | ", Messages)}");
             Messages.Clear();
         }
