@@ -242,6 +242,15 @@ namespace Terraform.Example
 
         private void BuildSceneSystems()
         {
+            // A neighbour's ward and a no-build site, where the game refuses digging.
+            GameObject ward = new GameObject("guard_stone");
+            ward.transform.position = new Vector3(-20f, GroundHeight(-20f, 88f), 88f);
+            ward.AddComponent<PrivateArea>().m_ownerID = 1;
+            ward.GetComponent<PrivateArea>().m_radius = 6f;
+            GameObject site = new GameObject("Runestone");
+            site.transform.position = new Vector3(88f, GroundHeight(88f, 88f), 88f);
+            site.AddComponent<Location>().m_exteriorRadius = 6f;
+
             GameObject camera = new GameObject("_GameCamera", typeof(Camera));
             GameCamera gameCamera = camera.AddComponent<GameCamera>();
             gameCamera.m_blockCameraMask = LayerMask.GetMask("Default", "static_solid", "terrain", "piece");
