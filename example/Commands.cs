@@ -72,8 +72,8 @@ namespace Terraform.Example
                     ZNet.instance.Save();
                     return true;
                 case "reload" when w.Length == 1:
-                    ZNetScene.instance.RemoveAllInstances();
-                    Wait(2f);
+                    ReloadZones();
+                    Wait(3f);
                     return true;
                 case "status" when w.Length == 1:
                     PrintStatus();

@@ -96,6 +96,17 @@ namespace Terraform.Example
                 PlayerLoop.RunFrame(FrameTime);
         }
 
+        // A zone unload and reload, as when the player leaves and comes back: networked instances and the terrain
+        // (heightmaps, lake) go and the terrain is built again; the game's next frames bring the instances back.
+        public void ReloadZones()
+        {
+            ZNetScene.instance.RemoveAllInstances();
+            foreach (Heightmap hm in Heightmap.GetAllHeightmaps()) UnityEngine.Object.Destroy(hm.gameObject);
+            foreach (WaterVolume volume in UnityEngine.Object.FindObjectsByType<WaterVolume>(FindObjectsSortMode.None))
+                UnityEngine.Object.Destroy(volume.gameObject);
+            BuildTerrain();
+        }
+
         private void BuildTerrain()
         {
             for (int zx = 0; zx <= 1; zx++)

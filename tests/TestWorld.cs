@@ -15,10 +15,10 @@ namespace Terraform.Tests
         private readonly StringWriter _log = new StringWriter();
         private readonly TextWriter _console = Console.Out;
 
-        public TestWorld(bool debug = true)
+        public TestWorld(bool debug = true, string folder = null)
         {
             Console.SetOut(_log);
-            World = new ExampleWorld(Path.Combine(Path.GetTempPath(), "terraform-test-" + Guid.NewGuid().ToString("N")), _log, debug);
+            World = new ExampleWorld(folder ?? Path.Combine(Path.GetTempPath(), "terraform-test-" + Guid.NewGuid().ToString("N")), _log, debug);
         }
 
         public string Log => _log.ToString();

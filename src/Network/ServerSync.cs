@@ -57,8 +57,9 @@ namespace Terraform.Network
         }
 
         // Registers on the current routed RPC instance; a new instance is a new session, so what the last server said
-        // no longer holds. The hello waits until a client has a server peer to send it to.
-        private static void EnsureRegistered()
+        // no longer holds. The hello waits until a client has a server peer to send it to. TerraformManager calls this
+        // every frame, so a dedicated server, where nothing reads the getters, still answers hellos.
+        public static void EnsureRegistered()
         {
             var routed = ZRoutedRpc.instance;
             if (routed == null) return;

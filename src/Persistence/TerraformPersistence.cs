@@ -19,8 +19,8 @@ namespace Terraform.Persistence
         public byte[] AlteredBits;
     }
 
-    // The legacy sidecar save, "<world db>.terraform", which zones on the world's ZDOs have replaced. It is read once and
-    // imported into zones, then moved aside. Little-endian BinaryWriter form:
+    // The legacy sidecar save, "<world>.terraform" beside the world's "<world>.db", which zones on the world's ZDOs have
+    // replaced. It is read once and imported into zones, then moved aside. Little-endian BinaryWriter form:
     //   "TFSC" magic, int version (1), int chunk count, then per chunk:
     //   long key, float TerrainHeight,
     //   int dig count, each dig as ZoneState.WriteDig,
@@ -32,7 +32,7 @@ namespace Terraform.Persistence
         private static readonly byte[] Magic = { (byte)'T', (byte)'F', (byte)'S', (byte)'C' };
         private const int FormatVersion = 1;
         // Smallest encodings, used to reject counts the rest of the file cannot hold.
-        private const int DigSize = 9 * sizeof(float) + sizeof(byte) + sizeof(bool);
+        private const int DigSize = 8 * sizeof(float) + sizeof(byte) + sizeof(bool);
         private const int PavedSize = sizeof(int) + sizeof(byte);
         private const int MinChunkSize = sizeof(long) + sizeof(float) + 2 * sizeof(int) + sizeof(bool) + 2 * sizeof(int);
 
@@ -85,41 +85,6 @@ namespace Terraform.Persistence
             }
         }
 
-        // Terraform itself no longer writes sidecars: this lays down a legacy one, for tests and the example.
-        public static void Save(Dictionary<long, ChunkPersistence> chunks)
-        {
-            string path = SidecarPath();
-            if (path == null) throw new InvalidOperationException("no world to save a sidecar beside");
-
-            using (var writer = new BinaryWriter(File.Create(path)))
-            {
-                writer.Write(Magic);
-                writer.Write(FormatVersion);
-                writer.Write(chunks.Count);
-                foreach (KeyValuePair<long, ChunkPersistence> entry in chunks)
-                {
-                    ChunkPersistence chunk = entry.Value;
-                    writer.Write(entry.Key);
-                    writer.Write(chunk.TerrainHeight);
-                    writer.Write(chunk.Digs?.Count ?? 0);
-                    if (chunk.Digs != null)
-                        foreach (DigRecord dig in chunk.Digs) ZoneState.WriteDig(writer, dig);
-                    writer.Write(chunk.UndergroundPaved?.Count ?? 0);
-                    if (chunk.UndergroundPaved != null)
-                    {
-                        foreach (KeyValuePair<int, byte> kv in chunk.UndergroundPaved)
-                        {
-                            writer.Write(kv.Key);
-                            writer.Write(kv.Value);
-                        }
-                    }
-                    writer.Write(chunk.VoxelDataIsFull);
-                    WriteBlock(writer, chunk.VoxelData);
-                    WriteBlock(writer, chunk.AlteredBits);
-                }
-            }
-        }
-
         // Moves an imported sidecar aside so the next start does not import it again over the zones.
         public static void RetireImported()
         {
@@ -153,12 +118,6 @@ namespace Terraform.Persistence
             if (length < 0) throw new InvalidDataException($"block length {length} is negative");
             if (length > Remaining(reader)) throw new InvalidDataException($"block length {length} is larger than the file");
             return reader.ReadBytes(length);
-        }
-
-        private static void WriteBlock(BinaryWriter writer, byte[] block)
-        {
-            writer.Write(block?.Length ?? -1);
-            if (block != null) writer.Write(block);
         }
 
         private static long Remaining(BinaryReader reader)

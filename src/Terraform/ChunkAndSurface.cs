@@ -467,6 +467,7 @@ namespace Terraform.Patches
             FlushNavDirty();
             UpdateWaterStreams();
             Terraform.Water.BucketLedger.Tick();
+            ServerSync.EnsureRegistered();
             WaterBucket.SyncPeriodically();
             UpdateUndergroundCollision();
             HandleInput();
