@@ -54,6 +54,7 @@ namespace Terraform.Tests
             WorldPos = new Vector3(10f, 40f, 12f), Normal = new Vector3(0f, 2f, 0f), Radius = 2f, Mode = DigMode.UndergroundTunnel, Square = true, Height = 1.5f
         };
 
+        // The zone state's wire form carries digs (normal normalised), paint and altered samples.
         [Fact]
         public void ZoneStateWireFormAndRefusals()
         {
@@ -72,6 +73,7 @@ namespace Terraform.Tests
             Assert.True(back.SamePaintAs(state.UndergroundPaved));
             Assert.True(back.SameVoxelsAs(chunk));
 
+            // Refused: a newer version, a negative or oversized dig count, a negative paved count, a truncated altered block.
             Assert.Throws<InvalidDataException>(() => ZoneState.Decode(Compressed(w => w.Write((byte)2))));
             Assert.Throws<InvalidDataException>(() => ZoneState.Decode(Compressed(w => { w.Write((byte)1); w.Write(40f); w.Write(-1); })));
             Assert.Throws<EndOfStreamException>(() => ZoneState.Decode(Compressed(w => { w.Write((byte)1); w.Write(40f); w.Write(1000); })));
