@@ -55,7 +55,7 @@ namespace Terraform.Example
                 case "key" when w.Length >= 2 && Enum.TryParse(w[1], true, out KeyCode key):
                     for (int i = 2; i < w.Length; i++)
                     {
-                        if (!Enum.TryParse("Left" + w[i], true, out KeyCode modifier)) return false;
+                        if (!Enum.TryParse("Left" + (w[i] == "ctrl" ? "Control" : w[i]), true, out KeyCode modifier)) return false;
                         Input.PressKey(modifier);
                     }
                     Input.PressKey(key);
@@ -115,6 +115,7 @@ namespace Terraform.Example
         {
             Vector3 p = Player.transform.position;
             _output.WriteLine($"player at ({p.x:F2}, {p.y:F2}, {p.z:F2}) liquid={Player.GetLiquidLevel():F2} wet={Player.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectWet)}");
+            _output.WriteLine($"  ground={ZoneSystem.instance.GetGroundHeight(p):F2} camera={GameCamera.instance.transform.position:F2} near={GameCamera.instance.GetComponent<Camera>().nearClipPlane:F2} grass(2m)={ClutterSystem.instance.GetGrassCount(p, 2f)}");
             foreach (ItemDrop.ItemData item in Player.GetInventory().GetAllItems())
                 _output.WriteLine($"  inventory: {item.m_shared.m_name} x{item.m_stack}" + (WaterBucket.IsBucket(item) ? $" ({item.GetTooltip().Split('\n').Last()})" : ""));
             foreach (ItemDrop drop in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
