@@ -28,11 +28,12 @@ public class ZoneSystem : MonoBehaviour
             Mathf.FloorToInt((point.z + ZoneSize * 0.5f) / ZoneSize));
     }
 
-    // The ground height, or the point's own height where there is no terrain.
+    // The ground height, or the point's own height where there is no terrain; read here, not through the other
+    // overload, as each is patched on its own.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetGroundHeight(Vector3 p)
     {
-        return GetGroundHeight(p, out float height) ? height : p.y;
+        return Heightmap.GetHeight(p, out float height) ? height : p.y;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
