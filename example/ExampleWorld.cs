@@ -69,6 +69,10 @@ namespace Terraform.Example
         public void Dispose()
         {
             MessageHud.MessageShown -= OnMessage;
+            // The scene's materials go with it, as when the game leaves a world.
+            foreach (Renderer renderer in UnityEngine.Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None))
+                foreach (Material material in renderer.sharedMaterials)
+                    UnityEngine.Object.Destroy(material);
             foreach (GameObject go in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Select(t => t.root.gameObject).Distinct().ToList())
                 UnityEngine.Object.Destroy(go);
             UnityEngine.Object.Destroy(_prefabHolder);
@@ -122,7 +126,10 @@ namespace Terraform.Example
             volume.m_heightmap = lake;
             GameObject surface = new GameObject("WaterSurface");
             surface.transform.SetParent(water.transform, false);
+            // The water's surface collider sits on the "Water" layer, which navmesh building keeps walkers out of.
+            surface.layer = LayerMask.NameToLayer("Water");
             surface.AddComponent<MeshFilter>().sharedMesh = GridMesh("water_surface", 32, 2f, (x, z) => 0f);
+            surface.AddComponent<MeshCollider>().sharedMesh = surface.GetComponent<MeshFilter>().sharedMesh;
             volume.m_waterSurface = surface.AddComponent<MeshRenderer>();
             volume.m_waterSurface.sharedMaterial = new Material(Shader.Find("Custom/Water")) { name = "water_mat" };
         }

@@ -200,7 +200,8 @@ namespace Terraform.Tests
             Assert.NotEmpty(links);
             Assert.All(links, l => Assert.True(NavMesh.IsLinkValid(l)));
 
-            // The shaft's floor lies below the 30 m sea level: the snap reaches it only without the clamp.
+            // The shaft's floor lies below the 30 m sea level, under the lake's surface: the snap reaches it only without
+            // the clamp, and the tile walks it only with the water layers set aside over the cave.
             Assert.True(Pathfinding.instance.HavePath(new Vector3(42.5f, 25.9f, 0.5f), new Vector3(44.5f, 25.9f, 0.5f), Pathfinding.AgentType.Humanoid));
 
             List<NavMeshLinkInstance> kept = links.ToList();
