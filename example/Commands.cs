@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Terraform.Patches;
@@ -22,7 +23,7 @@ namespace Terraform.Example
             {
                 if (!Run(words)) _output.WriteLine(Usage);
             }
-            catch (FormatException)
+            catch (Exception e) when (e is FormatException || e is KeyNotFoundException || e is InvalidCastException)
             {
                 _output.WriteLine(Usage);
             }
