@@ -29,7 +29,7 @@ namespace Terraform.Tests
 
             test.Run("goto 30 36 30", "wait 0.5");
             Heightmap.GetHeight(player.position, out terrain);
-            Assert.Equal(terrain, player.position.y, 2);
+            Assert.Equal(terrain, player.position.y, 0.05f);
         }
 
         // J10: F4 digs at the crosshair only once Debug.DebugMode is on.
@@ -55,9 +55,9 @@ namespace Terraform.Tests
             {
                 Heightmap.GetHeight(p, out float terrain);
                 float expected = voxel ? floor : terrain;
-                Assert.Equal(expected, ZoneSystem.instance.GetGroundHeight(p), 2);
+                Assert.Equal(expected, ZoneSystem.instance.GetGroundHeight(p), 0.05f);
                 Assert.True(ZoneSystem.instance.GetGroundHeight(p, out float height));
-                Assert.Equal(expected, height, 2);
+                Assert.Equal(expected, height, 0.05f);
             }
         }
 

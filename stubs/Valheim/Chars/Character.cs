@@ -9,6 +9,8 @@ public class Character : MonoBehaviour
 {
     private const float StepHeight = 0.5f;
     private const float GroundSlack = 0.05f;
+    // A body at rest stays this far above what it stands on, as a physics contact offset keeps it.
+    private const float ContactOffset = 0.02f;
     private const float UnderWorldDepth = 1f;
     private const float WetDepth = 0.4f;
     private const float NoLiquid = -10000f;
@@ -89,7 +91,7 @@ public class Character : MonoBehaviour
             return;
         }
 
-        float ground = hit.point.y;
+        float ground = hit.point.y + ContactOffset;
         if (pos.y > ground + GroundSlack)
         {
             _fallSpeed += -Physics.gravity.y * dt;
