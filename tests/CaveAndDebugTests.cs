@@ -32,6 +32,24 @@ namespace Terraform.Tests
             Assert.Equal(terrain, player.position.y, 0.05f);
         }
 
+        // A fire the game judged blocked under the original surface burns on a dig's floor, unless solid lies just above.
+        [Fact]
+        public void FireplaceUnderADigIsCheckedAgainstTheSolidAbove()
+        {
+            using TestWorld test = DugWorld();
+            Vector3 floor = test.World.Player.transform.position + Vector3.right * 0.5f;
+            Fireplace open = new GameObject("fire_pit").AddComponent<Fireplace>();
+            open.transform.position = floor;
+            Fireplace roofed = new GameObject("fire_pit").AddComponent<Fireplace>();
+            roofed.transform.position = floor - Vector3.right;
+            GameObject roof = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            roof.layer = LayerMask.NameToLayer("piece");
+            roof.transform.position = roofed.transform.position + Vector3.up * 1.2f;
+            test.Run("wait 0.1");
+            Assert.False(open.IsBlocked());
+            Assert.True(roofed.IsBlocked());
+        }
+
         // J10: F4 digs at the crosshair only once Debug.DebugMode is on.
         [Fact]
         public void F4DigsOnlyInDebugMode()
