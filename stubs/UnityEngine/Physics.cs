@@ -564,6 +564,30 @@ namespace UnityEngine
             z1 = Mathf.Clamp((int)Math.Floor((maxZ - Min.z) / _cellZ), 0, _nz - 1);
         }
 
+        // Each triangle listed in the XZ cells that the rectangle overlaps, once.
+        private IEnumerable<int> TrianglesIn(float minX, float maxX, float minZ, float maxZ)
+        {
+            int stamp = ++_queryStamp;
+            CellRange(minX, maxX, minZ, maxZ, out int x0, out int x1, out int z0, out int z1);
+            for (int z = z0; z <= z1; z++)
+            {
+                for (int x = x0; x <= x1; x++)
+                {
+                    int cell = z * _nx + x;
+                    for (int i = _cellStart[cell]; i < _cellStart[cell + 1]; i++)
+                    {
+                        int t = _cellTris[i];
+                        if (_marks[t] == stamp)
+                        {
+                            continue;
+                        }
+                        _marks[t] = stamp;
+                        yield return t;
+                    }
+                }
+            }
+        }
+
         public int TriangleCount => Triangles.Length / 3;
 
         public bool Raycast(Vector3 o, Vector3 d, float maxDistance, out RaycastHit hit)
@@ -702,26 +726,11 @@ namespace UnityEngine
             {
                 return false;
             }
-            int stamp = ++_queryStamp;
-            CellRange(center.x - radius, center.x + radius, center.z - radius, center.z + radius, out int x0, out int x1, out int z0, out int z1);
-            for (int z = z0; z <= z1; z++)
+            foreach (int t in TrianglesIn(center.x - radius, center.x + radius, center.z - radius, center.z + radius))
             {
-                for (int x = x0; x <= x1; x++)
+                if ((ClosestPoint(center, t) - center).sqrMagnitude <= radius * radius)
                 {
-                    int cell = z * _nx + x;
-                    for (int i = _cellStart[cell]; i < _cellStart[cell + 1]; i++)
-                    {
-                        int t = _cellTris[i];
-                        if (_marks[t] == stamp)
-                        {
-                            continue;
-                        }
-                        _marks[t] = stamp;
-                        if ((ClosestPoint(center, t) - center).sqrMagnitude <= radius * radius)
-                        {
-                            return true;
-                        }
-                    }
+                    return true;
                 }
             }
             return false;
@@ -743,37 +752,22 @@ namespace UnityEngine
             {
                 return false;
             }
-            int stamp = ++_queryStamp;
             float best = maxDistance;
             bool found = false;
-            CellRange(sweepMin.x, sweepMax.x, sweepMin.z, sweepMax.z, out int x0, out int x1, out int z0, out int z1);
-            for (int z = z0; z <= z1; z++)
+            foreach (int t in TrianglesIn(sweepMin.x, sweepMax.x, sweepMin.z, sweepMax.z))
             {
-                for (int x = x0; x <= x1; x++)
+                if ((ClosestPoint(o, t) - o).sqrMagnitude <= radius * radius)
                 {
-                    int cell = z * _nx + x;
-                    for (int i = _cellStart[cell]; i < _cellStart[cell + 1]; i++)
-                    {
-                        int t = _cellTris[i];
-                        if (_marks[t] == stamp)
-                        {
-                            continue;
-                        }
-                        _marks[t] = stamp;
-                        if ((ClosestPoint(o, t) - o).sqrMagnitude <= radius * radius)
-                        {
-                            continue;
-                        }
-                        if (SweepTriangle(o, radius, d, t, best, out float dist, out Vector3 contact, out Vector3 normal))
-                        {
-                            best = dist;
-                            found = true;
-                            hit.point = contact;
-                            hit.normal = normal;
-                            hit.distance = dist;
-                            hit.triangleIndex = t;
-                        }
-                    }
+                    continue;
+                }
+                if (SweepTriangle(o, radius, d, t, best, out float dist, out Vector3 contact, out Vector3 normal))
+                {
+                    best = dist;
+                    found = true;
+                    hit.point = contact;
+                    hit.normal = normal;
+                    hit.distance = dist;
+                    hit.triangleIndex = t;
                 }
             }
             return found;
