@@ -142,7 +142,7 @@ namespace Terraform.Network
             foreach (DigRecord dig in digs) WriteDig(writer, dig);
         }
 
-        private static List<DigRecord> ReadDigs(BinaryReader reader)
+        internal static List<DigRecord> ReadDigs(BinaryReader reader)
         {
             int count = reader.ReadInt32();
             if (count < 0) throw new InvalidDataException($"dig count {count} is negative");
@@ -163,7 +163,7 @@ namespace Terraform.Network
             }
         }
 
-        private static Dictionary<int, byte> ReadPaved(BinaryReader reader)
+        internal static Dictionary<int, byte> ReadPaved(BinaryReader reader)
         {
             int count = reader.ReadInt32();
             if (count == 0) return null;

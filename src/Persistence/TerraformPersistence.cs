@@ -31,9 +31,7 @@ namespace Terraform.Persistence
     {
         private static readonly byte[] Magic = { (byte)'T', (byte)'F', (byte)'S', (byte)'C' };
         private const int FormatVersion = 1;
-        // Smallest encodings, used to reject counts the rest of the file cannot hold.
-        private const int DigSize = 8 * sizeof(float) + sizeof(byte) + sizeof(bool);
-        private const int PavedSize = sizeof(int) + sizeof(byte);
+        // Smallest chunk encoding, used to reject counts the rest of the file cannot hold.
         private const int MinChunkSize = sizeof(long) + sizeof(float) + 2 * sizeof(int) + sizeof(bool) + 2 * sizeof(int);
 
         private static string SidecarPath()
@@ -63,12 +61,13 @@ namespace Terraform.Persistence
                     for (int i = 0; i < count; i++)
                     {
                         long key = reader.ReadInt64();
-                        var chunk = new ChunkPersistence { TerrainHeight = reader.ReadSingle() };
-                        int digs = ReadCount(reader, DigSize, "dig");
-                        for (int d = 0; d < digs; d++) chunk.Digs.Add(ZoneState.ReadDig(reader));
-                        int paved = ReadCount(reader, PavedSize, "paved");
-                        if (paved > 0) chunk.UndergroundPaved = new Dictionary<int, byte>(paved);
-                        for (int p = 0; p < paved; p++) chunk.UndergroundPaved[reader.ReadInt32()] = reader.ReadByte();
+                        // Digs and paint in ZoneState's own form, with its count checks.
+                        var chunk = new ChunkPersistence
+                        {
+                            TerrainHeight = reader.ReadSingle(),
+                            Digs = ZoneState.ReadDigs(reader),
+                            UndergroundPaved = ZoneState.ReadPaved(reader),
+                        };
                         chunk.VoxelDataIsFull = reader.ReadBoolean();
                         chunk.VoxelData = ReadBlock(reader);
                         chunk.AlteredBits = ReadBlock(reader);
