@@ -1,6 +1,6 @@
 // Stand-in for Valheim's WaterVolume, Floating and LiquidType, not the real game: a zone's body of
 // water with a flat surface (its surface renderer's height, else sea level) over its heightmap's square,
-// which hands characters and floating objects in it their level; Floating lifts its object to that level.
+// which hands floating objects in it their level (characters take theirs each step); Floating lifts its object to that level.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -55,11 +55,7 @@ public class WaterVolume : MonoBehaviour
 
     private void Update()
     {
-        foreach (Character character in Character.GetAllCharacters())
-        {
-            Vector3 p = character.transform.position;
-            if (IsInside(p)) character.SetLiquidLevel(GetWaterSurface(p), LiquidType.Water, this);
-        }
+        // Characters take their level themselves each step (Character.FixedUpdate).
         foreach (Floating floating in Floating.s_floating)
         {
             Vector3 p = floating.transform.position;
