@@ -208,7 +208,8 @@ namespace Terraform.Example
 
         private void BuildPrefabs()
         {
-            AddItem("Stone", ItemDrop.ItemData.ItemType.Material, 50);
+            // Dropped items float, as the game's item prefabs do.
+            AddItem("Stone", ItemDrop.ItemData.ItemType.Material, 50).gameObject.AddComponent<Floating>();
             AddItem("FineWood", ItemDrop.ItemData.ItemType.Material, 50);
             AddItem("Tin", ItemDrop.ItemData.ItemType.Material, 50);
             foreach (string effect in new[] { "vfx_Place_digg", "sfx_rock_destroyed", "vfx_water_surface", "fx_float_hitwater", "sfx_land_water" })
@@ -220,6 +221,8 @@ namespace Terraform.Example
             splash.GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Standard")) { name = "water_splash" };
             impact.AddComponent<AudioSource>().outputAudioMixerGroup = new AudioMixerGroup { name = "SFX" };
             AddPrefab("forge", typeof(CraftingStation));
+            // A heightmap's editor, which the scene brings back from its ZDO when the zone loads again.
+            AddPrefab("_TerrainCompiler", typeof(ZNetView), typeof(TerrainComp)).GetComponent<ZNetView>().m_persistent = true;
 
             // The vanilla pickaxe lowers the heightmap where it hits; Terraform digs voxels instead.
             TerrainOp vanillaDig = AddTerrainOp("digg_v3", new TerrainOp.Settings { m_raise = true, m_raiseRadius = 1.5f, m_raiseDelta = -0.5f, m_square = false });
@@ -268,6 +271,16 @@ namespace Terraform.Example
             GameObject site = new GameObject("Runestone");
             site.transform.position = new Vector3(88f, GroundHeight(88f, 88f), 88f);
             site.AddComponent<Location>().m_exteriorRadius = 6f;
+
+            // A creature on the meadow that hunts the player.
+            GameObject greyling = new GameObject("Greyling");
+            greyling.SetActive(false);
+            greyling.layer = LayerMask.NameToLayer("character");
+            greyling.transform.position = new Vector3(20f, GroundHeight(20f, 2f), 2f);
+            greyling.AddComponent<CapsuleCollider>();
+            greyling.AddComponent<Character>();
+            greyling.AddComponent<MonsterAI>();
+            greyling.SetActive(true);
 
             GameObject camera = new GameObject("_GameCamera", typeof(Camera));
             GameCamera gameCamera = camera.AddComponent<GameCamera>();

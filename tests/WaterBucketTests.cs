@@ -19,8 +19,8 @@ namespace Terraform.Tests
         private static void Begin(long bucket, BucketAction action, ZDOID area, Vector3 point) =>
             ZRoutedRpc.instance.InvokeRoutedRPC(BucketLedger.BeginRpc, bucket, (int)action, area, point);
 
-        // J6: fill at the lake, pour into a dug crater, the placed water keeps its level over a reload, wets the
-        // player standing in it, and can be collected again.
+        // J6: fill at the lake, pour into a dug crater, the placed water floats stones, keeps its level over a reload,
+        // wets the player standing in it, and can be collected again.
         [Fact]
         public void BucketFillsAtTheLakePoursIntoACraterAndCollectsAgain()
         {
@@ -34,6 +34,8 @@ namespace Terraform.Tests
             float level = PlacedWater.GetLevel(at);
             Assert.InRange(level, at.y + 0.5f, at.y + 3f);
             Assert.Equal("Bucket: 0% full", test.World.Messages.Last());
+            // The stone the dig dropped in the crater floats at the placed water's level.
+            Assert.Equal(level, Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Min(d => d.transform.position.y), 2);
 
             test.Run("save", "reload", "goto 11.5 39 8", "wait 1");
             Assert.Equal(level, PlacedWater.GetLevel(at), 2);

@@ -115,6 +115,8 @@ namespace UnityEngine.AI
             return hit.hit;
         }
 
+        internal static IEnumerable<NavMeshLinkData> Links => _links.Values;
+
         public static NavMeshLinkInstance AddLink(NavMeshLinkData link)
         {
             int id = ++_nextLinkId;

@@ -2,6 +2,7 @@
 // of walkable surface samples (every layer of each column, none under water, small regions dropped),
 // joined to neighbouring tiles by nav links, rebuilt when marked dirty, and searched for paths.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.AI;
@@ -284,7 +285,7 @@ public class Pathfinding : MonoBehaviour
         return GetPath(from, to, m_havePathScratch, agentType, true, false, true);
     }
 
-    // Breadth-first search over the built tiles' samples, 4-neighbour steps up to StepHeight. Without
+    // Breadth-first search over the built tiles' samples, 4-neighbour steps up to StepHeight and nav links. Without
     // requireFullPath the path ends at the reached sample nearest the goal.
     public bool GetPath(Vector3 from, Vector3 to, List<Vector3> path, AgentType agentType, bool requireFullPath, bool cleanup, bool havePath)
     {
@@ -295,11 +296,23 @@ public class Pathfinding : MonoBehaviour
         (int x, int z) start = (WorldCell(from.x), WorldCell(from.z)), goal = (WorldCell(to.x), WorldCell(to.z));
         if (!TryGetSample(start.x, start.z, from.y, agent, out float startY)) return false;
 
+        // A nav link carries the walk from the sample at its start (either end if bidirectional) to the one at its other end.
+        ILookup<(int, int), (Vector3, Vector3)> links = NavMesh.Links.Where(l => l.agentTypeID == settings.m_build.agentTypeID)
+            .SelectMany(l => l.bidirectional ? new[] { (l.startPosition, l.endPosition), (l.endPosition, l.startPosition) } : new[] { (l.startPosition, l.endPosition) })
+            .ToLookup(l => (WorldCell(l.Item1.x), WorldCell(l.Item1.z)));
         var cameFrom = new Dictionary<Vector3, Vector3>();
         var queue = new Queue<Vector3>();
         Vector3 first = new Vector3(start.x, startY, start.z);
         cameFrom[first] = first;
         queue.Enqueue(first);
+        void Visit(Vector3 node, int nx, int nz, float y)
+        {
+            if (!TryGetSample(nx, nz, y, agent, out float ny)) return;
+            Vector3 next = new Vector3(nx, ny, nz);
+            if (cameFrom.ContainsKey(next)) return;
+            cameFrom[next] = node;
+            queue.Enqueue(next);
+        }
         Vector3 best = first;
         float bestDist = float.MaxValue;
         while (queue.Count > 0)
@@ -314,12 +327,11 @@ public class Pathfinding : MonoBehaviour
             if ((int)node.x == goal.x && (int)node.z == goal.z && Mathf.Abs(node.y - to.y) <= StepHeight) break;
             for (int d = 0; d < 4; d++)
             {
-                int nx = (int)node.x + (d == 0 ? 1 : d == 1 ? -1 : 0), nz = (int)node.z + (d == 2 ? 1 : d == 3 ? -1 : 0);
-                if (!TryGetSample(nx, nz, node.y, agent, out float ny)) continue;
-                Vector3 next = new Vector3(nx, ny, nz);
-                if (cameFrom.ContainsKey(next)) continue;
-                cameFrom[next] = node;
-                queue.Enqueue(next);
+                Visit(node, (int)node.x + (d == 0 ? 1 : d == 1 ? -1 : 0), (int)node.z + (d == 2 ? 1 : d == 3 ? -1 : 0), node.y);
+            }
+            foreach ((Vector3 a, Vector3 b) in links[((int)node.x, (int)node.z)])
+            {
+                if (Mathf.Abs(a.y - node.y) <= StepHeight) Visit(node, WorldCell(b.x), WorldCell(b.z), b.y);
             }
         }
         bool reached = (int)best.x == goal.x && (int)best.z == goal.z && Mathf.Abs(best.y - to.y) <= StepHeight;

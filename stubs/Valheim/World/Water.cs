@@ -1,6 +1,7 @@
 // Stand-in for Valheim's WaterVolume, Floating and LiquidType, not the real game: a zone's body of
 // water with a flat surface (its surface renderer's height, else sea level) over its heightmap's square,
-// which hands floating objects in it their level (characters take theirs each step); Floating lifts its object to that level.
+// which hands floating objects in it their level (characters take theirs each step); Floating lifts its
+// object to that level and keeps it there while it floats.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -75,6 +76,7 @@ public class Floating : MonoBehaviour
     private float m_liquidLevel = WaterVolume.NoWater;
     private LiquidType m_liquidType;
     private WaterVolume m_previousVolume;
+    private bool m_afloat;
 
     private void Awake()
     {
@@ -123,15 +125,17 @@ public class Floating : MonoBehaviour
         m_liquidType = type;
     }
 
-    // The level handed in since the last step, or the water here, lifts the object toward the surface.
+    // The level handed in since the last step, or the water here, lifts the object toward the surface; once
+    // afloat it rides the surface down as the water sinks, while there is water under it.
     private void FixedUpdate()
     {
         Vector3 pos = transform.position;
         float level = Mathf.Max(m_liquidLevel, GetWaterLevel(pos, ref m_previousVolume));
         m_liquidLevel = WaterVolume.NoWater;
         float target = level - m_waterLevelOffset;
-        if (pos.y >= target) return;
-        pos.y = Mathf.Min(target, pos.y + m_riseSpeed * Time.deltaTime);
+        m_afloat = level > WaterVolume.NoWater && (m_afloat || pos.y < target);
+        if (!m_afloat) return;
+        pos.y = pos.y < target ? Mathf.Min(target, pos.y + m_riseSpeed * Time.deltaTime) : target;
         transform.position = pos;
     }
 }
