@@ -250,25 +250,6 @@ namespace UnityEngine
             return null;
         }
 
-        public T[] GetComponents<T>()
-        {
-            var result = new List<T>();
-            foreach (Component c in _components)
-            {
-                if (c is T match && !c._destroyed)
-                {
-                    result.Add(match);
-                }
-            }
-            return result.ToArray();
-        }
-
-        public T GetComponentInChildren<T>(bool includeInactive = false)
-        {
-            T[] found = GetComponentsInChildren<T>(includeInactive);
-            return found.Length > 0 ? found[0] : default;
-        }
-
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var result = new List<T>();
@@ -344,21 +325,6 @@ namespace UnityEngine
         public T GetComponent<T>()
         {
             return _gameObject.GetComponent<T>();
-        }
-
-        public Component GetComponent(Type type)
-        {
-            return _gameObject.GetComponent(type);
-        }
-
-        public T[] GetComponents<T>()
-        {
-            return _gameObject.GetComponents<T>();
-        }
-
-        public T GetComponentInChildren<T>(bool includeInactive = false)
-        {
-            return _gameObject.GetComponentInChildren<T>(includeInactive);
         }
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)

@@ -368,36 +368,16 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         private Mesh _mesh;
-        private bool _ownsMesh;
 
         public Mesh sharedMesh
         {
             get => _mesh;
-            set
-            {
-                _mesh = value;
-                _ownsMesh = false;
-            }
+            set => _mesh = value;
         }
 
-        // Unity hands out a private copy the first time a shared mesh is read through .mesh.
         public Mesh mesh
         {
-            get
-            {
-                if (_mesh != null && !_ownsMesh)
-                {
-                    _mesh = (Mesh)_mesh.CloneAsset();
-                    _mesh.name += " Instance";
-                    _ownsMesh = true;
-                }
-                return _mesh;
-            }
-            set
-            {
-                _mesh = value;
-                _ownsMesh = true;
-            }
+            set => _mesh = value;
         }
     }
 }

@@ -184,14 +184,6 @@ namespace UnityEngine
             DestroyNow(obj);
         }
 
-        public static void DestroyImmediate(Object obj)
-        {
-            if (IsAlive(obj))
-            {
-                DestroyNow(obj);
-            }
-        }
-
         private static void DestroyNow(Object obj)
         {
             switch (obj)

@@ -113,7 +113,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] _materials = new Material[0];
-        private bool _ownsMaterial;
         // Property blocks by material index (-1: the whole renderer).
         [NonSerialized] private readonly Dictionary<int, Dictionary<int, object>> _blocks = new Dictionary<int, Dictionary<int, object>>();
 
@@ -130,40 +129,18 @@ namespace UnityEngine
         public Material sharedMaterial
         {
             get => _materials.Length > 0 ? _materials[0] : null;
-            set
-            {
-                _materials = new[] { value };
-                _ownsMaterial = false;
-            }
+            set => _materials = new[] { value };
         }
 
         public Material[] sharedMaterials
         {
             get => (Material[])_materials.Clone();
-            set
-            {
-                _materials = (Material[])value.Clone();
-                _ownsMaterial = false;
-            }
+            set => _materials = (Material[])value.Clone();
         }
 
-        // Unity copies the shared material the first time it is read through .material.
         public Material material
         {
-            get
-            {
-                if (!_ownsMaterial && sharedMaterial != null)
-                {
-                    _materials[0] = new Material(_materials[0]) { name = _materials[0].name + " (Instance)" };
-                    _ownsMaterial = true;
-                }
-                return sharedMaterial;
-            }
-            set
-            {
-                sharedMaterial = value;
-                _ownsMaterial = true;
-            }
+            set => sharedMaterial = value;
         }
 
         public Bounds bounds
@@ -185,11 +162,6 @@ namespace UnityEngine
                 }
                 return world;
             }
-        }
-
-        public void SetPropertyBlock(MaterialPropertyBlock properties)
-        {
-            SetPropertyBlock(properties, -1);
         }
 
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
@@ -351,23 +323,7 @@ namespace UnityEngine
             set => SetColor("_Color", value);
         }
 
-        public string[] shaderKeywords
-        {
-            get => _keywords.ToArray();
-            set
-            {
-                _keywords.Clear();
-                _keywords.AddRange(value);
-            }
-        }
-
-        public void EnableKeyword(string keyword)
-        {
-            if (!_keywords.Contains(keyword))
-            {
-                _keywords.Add(keyword);
-            }
-        }
+        public string[] shaderKeywords => _keywords.ToArray();
 
         public void DisableKeyword(string keyword)
         {

@@ -70,13 +70,6 @@ namespace UnityEngine
             }
         }
 
-        public int childCount => _children.Count;
-
-        public Transform GetChild(int index)
-        {
-            return _children[index];
-        }
-
         public Transform Find(string n)
         {
             Transform t = this;
@@ -193,10 +186,6 @@ namespace UnityEngine
 
         public Vector3 forward => rotation * Vector3.forward;
 
-        public Vector3 right => rotation * Vector3.right;
-
-        public Vector3 up => rotation * Vector3.up;
-
         public void SetPositionAndRotation(Vector3 pos, Quaternion rot)
         {
             rotation = rot;
@@ -223,11 +212,6 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 p)
         {
             return localToWorldMatrix.MultiplyPoint3x4(p);
-        }
-
-        public Vector3 InverseTransformPoint(Vector3 p)
-        {
-            return worldToLocalMatrix.MultiplyPoint3x4(p);
         }
 
         public Vector3 TransformDirection(Vector3 d)

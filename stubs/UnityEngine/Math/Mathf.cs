@@ -10,7 +10,6 @@ namespace UnityEngine
         public const float Rad2Deg = 180f / MathF.PI;
 
         public static float Abs(float f) => Math.Abs(f);
-        public static int Abs(int value) => Math.Abs(value);
         public static float Sqrt(float f) => MathF.Sqrt(f);
         public static float Pow(float f, float p) => MathF.Pow(f, p);
         public static float Tan(float f) => MathF.Tan(f);
@@ -26,26 +25,6 @@ namespace UnityEngine
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
-
-        public static float Min(params float[] values)
-        {
-            float m = values[0];
-            for (int i = 1; i < values.Length; i++)
-            {
-                m = values[i] < m ? values[i] : m;
-            }
-            return m;
-        }
-
-        public static float Max(params float[] values)
-        {
-            float m = values[0];
-            for (int i = 1; i < values.Length; i++)
-            {
-                m = values[i] > m ? values[i] : m;
-            }
-            return m;
-        }
 
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
@@ -137,11 +116,6 @@ namespace UnityEngine
         public static float value => (float)Source.NextDouble();
 
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
-
-        public static int Range(int minInclusive, int maxExclusive)
-        {
-            return maxExclusive > minInclusive ? Source.Next(minInclusive, maxExclusive) : minInclusive;
-        }
 
         public static Vector3 insideUnitSphere
         {

@@ -90,8 +90,6 @@ public class Inventory
 {
     private readonly List<ItemDrop.ItemData> _items = new List<ItemDrop.ItemData>();
 
-    public event Action OnChanged;
-
     public List<ItemDrop.ItemData> GetAllItems()
     {
         return _items;
@@ -157,23 +155,12 @@ public class Inventory
         Changed(true, true);
     }
 
-    public bool RemoveItem(ItemDrop.ItemData item)
-    {
-        bool removed = _items.Remove(item);
-        Changed(true, false);
-        return removed;
-    }
-
-    // notify: tell listeners; clean: drop stacks that ran empty.
+    // clean: drop stacks that ran empty; notify has no listener here.
     private void Changed(bool notify, bool clean)
     {
         if (clean)
         {
             _items.RemoveAll(item => item.m_stack <= 0);
-        }
-        if (notify)
-        {
-            OnChanged?.Invoke();
         }
     }
 }

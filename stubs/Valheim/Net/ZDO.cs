@@ -36,33 +36,19 @@ public class ZDO
 
     public void SetPrefab(int prefab) => _prefab = prefab;
     public int GetPrefab() => _prefab;
-    public void SetPosition(Vector3 pos) => _position = pos;
     public Vector3 GetPosition() => _position;
     internal void SetRotation(Quaternion rot) => _rotation = rot;
     internal Quaternion GetRotation() => _rotation;
 
     public void SetOwner(long uid) => _owner = uid;
-    public long GetOwner() => _owner;
     public bool HasOwner() => _owner != 0L;
     public bool IsOwner() => _owner == ZDOMan.GetSessionID();
 
     public void Set(int hash, byte[] value) => SetValue(hash, value);
     public void Set(int hash, bool value) => SetValue(hash, value);
-    public void Set(int hash, int value) => SetValue(hash, value);
-    public void Set(int hash, long value) => SetValue(hash, value);
-    public void Set(int hash, float value) => SetValue(hash, value);
-    public void Set(int hash, string value) => SetValue(hash, value);
-    public void Set(int hash, Vector3 value) => SetValue(hash, value);
-    public void Set(int hash, Quaternion value) => SetValue(hash, value);
 
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => GetValue(hash, defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => GetValue(hash, defaultValue);
-    public int GetInt(int hash, int defaultValue = 0) => GetValue(hash, defaultValue);
-    public long GetLong(int hash, long defaultValue = 0L) => GetValue(hash, defaultValue);
-    public float GetFloat(int hash, float defaultValue = 0f) => GetValue(hash, defaultValue);
-    public string GetString(int hash, string defaultValue = "") => GetValue(hash, defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => GetValue(hash, defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => GetValue(hash, defaultValue);
 
     private void SetValue<T>(int hash, T value)
     {

@@ -24,11 +24,6 @@ public class ZRoutedRpc
         instance = this;
     }
 
-    public void Register(string name, Action<long> f)
-    {
-        _methods.Add(name, Type.EmptyTypes, (sender, a) => f(sender));
-    }
-
     public void Register<T>(string name, Action<long, T> f)
     {
         _methods.Add(name, new[] { typeof(T) }, (sender, a) => f(sender, (T)a[0]));

@@ -171,13 +171,6 @@ public class Heightmap : MonoBehaviour
         z = (point.z - pos.z) / m_scale + m_width * 0.5f;
     }
 
-    internal Vector3 VertexToWorld(int x, int z)
-    {
-        Vector3 pos = transform.position;
-        int i = z * (m_width + 1) + x;
-        return new Vector3(pos.x + (x - m_width * 0.5f) * m_scale, pos.y + m_heights[i], pos.z + (z - m_width * 0.5f) * m_scale);
-    }
-
     // Height on the mesh triangles (split along the (x0,z1)-(x1,z0) diagonal), in world y.
     private bool GetWorldHeight(Vector3 worldPos, out float height)
     {
