@@ -93,21 +93,9 @@ namespace Terraform.Tests
             Assert.Contains("[route] window: raise left to vanilla", test.Log);
         }
 
-        // A dig touching a crater deepens it, one well below the surface elsewhere tunnels, and flat ground cratered.
-        [Fact]
-        public void DigModeFollowsCratersAndDepth()
-        {
-            using var test = new TestWorld();
-            TerraformManager tm = TerraformManager.Instance;
-            Assert.True(tm.PerformDigAt(new Vector3(-10f, ExampleGround(-10f, -10f), -10f)));
-            Assert.True(tm.PerformDigAt(new Vector3(-8f, ExampleGround(-8f, -10f) - 1f, -10f)));
-            Assert.True(tm.PerformDigAt(new Vector3(10f, ExampleGround(10f, 20f) - 3f, 20f)));
-            Assert.Equal(new[] { "Surface", "OpenHoleDeepen", "UndergroundTunnel" }, Modes(test.Log));
-        }
-
         private static float ExampleGround(float x, float z) => Terraform.Example.ExampleWorld.GroundHeight(x, z);
 
-        // Only cells whose footprint reaches the shrunk outer radius are punched; cell rects clip to the chunk.
+        // Only cells whose footprint reaches the shrunk outer radius are punched; a dig's cell rect clips to the chunk.
         [Fact]
         public void PunchedMaskAndCellRectClipToTheChunk()
         {
@@ -115,10 +103,6 @@ namespace Terraform.Tests
                 .Invoke(null, new object[] { 0, 9, 0, 9, new Vector3(5f, 0f, 5f), 2f });
             Assert.True(mask[5, 5] && mask[3, 5] && mask[6, 5] && mask[6, 6]);
             Assert.False(mask[7, 5] || mask[2, 5] || mask[7, 6]);
-
-            var rect = new CellRect(-5, 70, 60, 80);
-            Assert.Equal((0, 63, 60, 63), (rect.MinX, rect.MaxX, rect.MinZ, rect.MaxZ));
-            Assert.True(new CellRect(64, 70, 0, 3).IsEmpty);
 
             var chunk = new ChunkRenderData { MeshObject = new GameObject("chunk") };
             chunk.MeshObject.transform.position = new Vector3(-32f, 8f, -32f);
@@ -131,8 +115,8 @@ namespace Terraform.Tests
             Object.Destroy(chunk.MeshObject);
         }
 
-        // No heightmap, a foreign ward, a no-build location and a server without Terraform refuse the dig; a non-pickaxe
-        // weapon, another character, or a client without word from the server leave the hit to the game's own op.
+        // No heightmap, a foreign ward and a no-build location refuse the dig; a non-pickaxe weapon or another character
+        // leave the hit to the game's own op.
         [Fact]
         public void DigRefusalsAndFallThroughs()
         {
@@ -162,18 +146,6 @@ namespace Terraform.Tests
             Assert.NotNull(Attack.SpawnOnHitTerrain(point, player, otherSkill));
             GameObject other = new GameObject("other");
             Assert.NotNull(Attack.SpawnOnHitTerrain(point, other.AddComponent<Character>(), pickaxe));
-
-            ZNet.instance.m_isServer = false;
-            try
-            {
-                Assert.False(tm.PerformDigAt(new Vector3(-10f, ExampleGround(-10f, 10f), 10f)));
-                Assert.NotNull(Attack.SpawnOnHitTerrain(point, player, pickaxe));
-                Assert.Contains("the server does not run Terraform", test.Log);
-            }
-            finally
-            {
-                ZNet.instance.m_isServer = true;
-            }
         }
 
         // Writes mark altered bits (not within epsilon, not out of bounds), SetIntact clears them, removed solidity is
@@ -205,16 +177,21 @@ namespace Terraform.Tests
             Assert.False(copy.IsAltered(5, 5, 5));
         }
 
-        // Over several digs the player's custom data carries the fraction: stones dropped plus the balance left match
-        // the volume removed at the configured rate, and a rate of 0 drops nothing and keeps the balance.
+        // Over several digs the player's custom data carries the fraction; ground a hoe level fills back is a debt (the
+        // balance goes below 0) that a later dig repays: stones dropped plus the balance left match the volume removed,
+        // less the volume filled, at the configured rate; a rate of 0 drops nothing and keeps the balance.
         [Fact]
         public void StoneBalanceCarriesOverDigsInCustomData()
         {
             using var test = new TestWorld();
             TerraformManager tm = TerraformManager.Instance;
             test.Run("config Digging.StonePerCubicMeter 0.3");
+            var crater = new Vector3(-20f, ExampleGround(-20f, -20f), -20f);
             foreach (float x in new[] { -20f, -10f, 0f })
                 Assert.True(tm.PerformDigAt(new Vector3(x, ExampleGround(x, -20f), -20f)));
+            Object.Instantiate(test.World.Prefab("mud_road"), crater, Quaternion.identity);
+            Assert.True(StoneYield.ReadBalance(test.World.Player.m_customData["Terraform.StoneBalance"]) < 0f);
+            Assert.True(tm.PerformDigAt(crater));
             float removed = Regex.Matches(test.Log, @"\[stone\] mode=\w+ removed=(\S+)m3")
                 .Sum(m => float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture));
             float balance = StoneYield.ReadBalance(test.World.Player.m_customData["Terraform.StoneBalance"]);

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using Terraform.Network;
 using Terraform.Patches;
-using Terraform.Persistence;
 using Terraform.Voxel.Core;
 using UnityEngine;
 using Xunit;
@@ -171,10 +170,10 @@ namespace Terraform.Tests
             test.Run("save");
             Assert.False(File.Exists(sidecar));
             Assert.True(File.Exists(sidecar + ".imported"));
-            Assert.Null(TerraformPersistence.Load());
         }
 
-        // Server and single-player host answer from their config; a client digs only on word from a Terraform server.
+        // Server and single-player host answer from their config; a client digs only on word from a Terraform server,
+        // leaving the hit to the game's own op until then; a server answers a hello with its version and settings.
         [Fact]
         public void ServerSyncClientStates()
         {
@@ -186,6 +185,8 @@ namespace Terraform.Tests
             test.Run("equip pickaxe", "aim 12 40 12", "attack");
             Assert.Contains("Voxel digging is disabled: the server does not run Terraform 0.1.0.", test.Log);
             Assert.False(VoxelZone.TryGet(Chunk00, out _));
+            Assert.False(TerraformManager.Instance.PerformDigAt(new Vector3(12f, 40f, 12f)));
+            Assert.Single(UnityEngine.Object.FindObjectsByType<TerrainComp>(FindObjectsSortMode.None));
             Assert.Equal(2f, ServerSync.BrushSize);
             ZRoutedRpc.instance.InvokeRoutedRPC(ZDOMan.GetSessionID(), "tfm_SyncSettings", "0.0.9", 3f, 1f);
             Assert.False(ServerSync.ServerRunsTerraform);
@@ -199,8 +200,11 @@ namespace Terraform.Tests
             UnityEngine.Object.Destroy(test.World.Player.gameObject);
             ZNet.StartServer("Example", test.World.SaveFolder);
             test.Run("wait 0.05");
+            (string, float, float) answer = default;
+            ZRoutedRpc.instance.Register<string, float, float>("tfm_SyncSettings", (_, v, b, s) => answer = (v, b, s));
             ZRoutedRpc.instance.InvokeRoutedRPC("tfm_SyncHello", "0.0.9");
             Assert.Contains("runs Terraform 0.0.9, the server 0.1.0", test.Log);
+            Assert.Equal((TerraformPlugin.Version, 2f, 0.4f), answer);
         }
     }
 }

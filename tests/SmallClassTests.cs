@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Terraform.Digging;
-using Terraform.Patches;
 using Terraform.Voxel.Core;
 using Terraform.Voxel.Meshing;
 using UnityEngine;
@@ -10,27 +8,6 @@ namespace Terraform.Tests
 {
     public class SmallClassTests
     {
-        // Stone follows removed volume; ground that level/smooth fills is repaid before stone drops again.
-        [Fact]
-        public void StoneBalanceCarriesFractionsAndFillDebt()
-        {
-            float balance = StoneYield.ReadBalance(null);
-            balance = StoneYield.Accrue(balance, DigMode.Surface, 3.5f, 0.4f);
-            Assert.Equal(1, StoneYield.TakeWholeStones(ref balance));
-            Assert.Equal(0.4f, balance, 4);
-
-            balance = StoneYield.Accrue(StoneYield.ReadBalance(StoneYield.WriteBalance(balance)), DigMode.Level, -5f, 0.4f);
-            Assert.Equal(-1.6f, balance, 4);
-            balance = StoneYield.Accrue(balance, DigMode.UndergroundTunnel, 5f, 0.4f);
-            Assert.Equal(0, StoneYield.TakeWholeStones(ref balance));
-            balance = StoneYield.Accrue(balance, DigMode.OpenHoleDeepen, 5f, 0.4f);
-            Assert.Equal(2, StoneYield.TakeWholeStones(ref balance));
-
-            Assert.Equal(balance, StoneYield.Accrue(balance, DigMode.Surface, 10f, 0f));
-            Assert.Equal(balance, StoneYield.Accrue(balance, DigMode.Raise, -10f, 0.4f));
-            Assert.Equal(balance, StoneYield.Accrue(balance, DigMode.Smooth, 3f, 0.4f));
-        }
-
         // One dug sample in solid ground meshes to a closed pocket around it, facing the air, and nothing elsewhere.
         [Fact]
         public void OneDugSampleMeshesToAClosedPocket()
