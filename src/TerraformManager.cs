@@ -309,6 +309,7 @@ namespace Terraform.Patches
             }
             else if ((UnityEngine.Object)_navOverlay != (UnityEngine.Object)null)
             {
+                UnityEngine.Object.Destroy(_navOverlay.GetComponent<MeshFilter>().sharedMesh);
                 UnityEngine.Object.Destroy(_navOverlay);
                 _navOverlay = null;
             }

@@ -60,6 +60,13 @@ namespace Terraform.Tests
 
             test.Run("config Debug.DebugMode true", "key F4");
             Assert.True(TerraformManager.Instance.HasDigNearXZ(11.5f, 8f));
+
+            // F10's probe finds the voxel surface under a building piece.
+            GameObject roof = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            roof.layer = LayerMask.NameToLayer("piece");
+            roof.transform.position = test.World.Player.transform.position + Vector3.up * 3f;
+            test.Run("key F10");
+            Assert.Matches(@"voxelTopY=4\d\.\d\d ", test.Log);
         }
 
         // Near digs the ground is the voxel floor over a dug cell (even from far above it), the terrain over an undug

@@ -98,6 +98,16 @@ namespace Terraform.Tests
             Assert.Same(first, Zone(Chunk00));
             Assert.Single(UnityEngine.Object.FindObjectsByType<VoxelZone>(FindObjectsSortMode.None), z => z.ChunkKey == Chunk00);
             Assert.Equal(2, first.ReadState().Digs.Count);
+
+            // A losing instance whose chunk is not built yet hands over the digs it queued as well.
+            test.World.ReloadZones();
+            test.Run("wait 0.05");
+            first = Zone(Chunk00);
+            VoxelZone.CreateDetached(first.transform.position, other.Encode());
+            test.Run("wait 0.05");
+            UnityEngine.Object.FindObjectsByType<VoxelZone>(FindObjectsSortMode.None).Single(z => z.ChunkKey == Chunk00 && z != first).SendDig(Dig);
+            test.Run("wait 3");
+            Assert.Equal(4, first.ReadState().Digs.Count);
         }
 
         // A non-owner's dig is not written by it; the owner applies digs sent to it, queueing them until the chunk is built.

@@ -316,13 +316,16 @@ namespace Terraform.Network
             if (_dirty && Time.time >= _saveAt && _view.IsOwner()) Save();
         }
 
-        // The owner of a losing instance hands its digs to the winner and destroys itself.
+        // The owner of a losing instance hands its digs, saved and queued, to the winner and destroys itself.
         private void Retire()
         {
             if (!_view.IsOwner()) return;
             ZoneState state = ReadState();
-            if (TryGet(ChunkKey, out VoxelZone winner) && winner != this && state != null)
-                foreach (DigRecord dig in state.Digs) winner.SendDig(dig);
+            if (TryGet(ChunkKey, out VoxelZone winner) && winner != this)
+            {
+                if (state != null) foreach (DigRecord dig in state.Digs) winner.SendDig(dig);
+                foreach (DigRecord dig in _queuedDigs) winner.SendDig(dig);
+            }
             ZNetScene.instance.Destroy(gameObject);
         }
 

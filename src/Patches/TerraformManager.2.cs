@@ -68,6 +68,7 @@ public partial class TerraformManager : MonoBehaviour
     private readonly HashSet<long> _aliveVfxKeys = new();
     private readonly List<long> _staleVfxKeys = new();
     private readonly List<GameObject> _leakDebugMarkers = new();
+    private readonly List<Material> _leakDebugMats = new();
 
     private static readonly TerrainOp.Settings DirtPaintSettings = new()
     {

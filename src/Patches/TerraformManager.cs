@@ -178,7 +178,12 @@ namespace Terraform.Patches
         private void ClearDebugGrids()
         {
             foreach (var go in _debugGrids.Values)
-                if (go != null) Destroy(go);
+            {
+                if (go == null) continue;
+                foreach (var mf in go.GetComponentsInChildren<MeshFilter>()) Destroy(mf.sharedMesh);
+                foreach (var mr in go.GetComponentsInChildren<MeshRenderer>()) Destroy(mr.sharedMaterial);
+                Destroy(go);
+            }
             _debugGrids.Clear();
         }
 

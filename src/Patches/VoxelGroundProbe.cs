@@ -41,11 +41,12 @@ namespace Terraform.Patches
 
         public static float VoxelTopY(Vector3 originAt6000)
         {
-            if (Physics.Raycast(originAt6000, Vector3.down, out RaycastHit hit, 10000f, PieceMask)
-                && IsVoxelHit(hit))
-                return hit.point.y;
-
-            return float.NegativeInfinity;
+            float top = float.NegativeInfinity;
+            int n = Physics.RaycastNonAlloc(originAt6000, Vector3.down, s_hits, 10000f, PieceMask);
+            for (int j = 0; j < n; j++)
+                if (IsVoxelHit(s_hits[j]) && s_hits[j].point.y > top)
+                    top = s_hits[j].point.y;
+            return top;
         }
 
         // The ground height closest to p.y: the terrain, unless p lies in a replaced cell, and

@@ -594,7 +594,7 @@ namespace Terraform.Patches
 
             List<int> ready = null;
             List<ChunkRenderData> batch;
-            foreach (KeyValuePair<int, long> kvp in _pendingBuildHash)
+            foreach (KeyValuePair<int, long> kvp in new List<KeyValuePair<int, long>>(_pendingBuildHash))
             {
                 int id = kvp.Key;
                 if (!_chunks.TryGetValue(id, out ChunkRenderData data) || data?.Heightmap == null)

@@ -552,6 +552,11 @@ namespace Terraform.Patches
                 }
             }
             _leakDebugMarkers.Clear();
+            foreach (Material mat in _leakDebugMats)
+            {
+                Destroy(mat);
+            }
+            _leakDebugMats.Clear();
         }
         private void BuildLeakDebugMarkers()
         {
@@ -559,6 +564,7 @@ namespace Terraform.Patches
             Material matWet = MakeDebugMat(Color.cyan);
             Material matDry = MakeDebugMat(Color.yellow);
             Material matOpening = MakeDebugMat(Color.magenta);
+            _leakDebugMats.AddRange(new[] { matWet, matDry, matOpening });
             foreach (KeyValuePair<int, ChunkRenderData> chunkEntry in _chunks)
             {
                 ChunkRenderData data = chunkEntry.Value;
@@ -627,7 +633,7 @@ namespace Terraform.Patches
         private static Vector3 ZoneCenterOf(long chunkKey, float y)
         {
             return new Vector3(
-                (float)((int)(chunkKey >> PaintBandCount) + PaintBandCount),
+                (float)((int)(chunkKey >> 32) + PaintBandCount),
                 y,
                 (float)((int)chunkKey + PaintBandCount));
         }

@@ -170,7 +170,7 @@ namespace Terraform.Water
             var height = camera.pixelHeight;
             if (_target == null || _target.width != width || _target.height != height)
             {
-                if (_target != null) _target.Release();
+                if (_target != null) { _target.Release(); UnityEngine.Object.Destroy(_target); }
                 _target = new RenderTexture(width, height, 0, RenderTextureFormat.RFloat)
                           { name = "TerraformPlacedWaterDepth", filterMode = FilterMode.Point };
                 _target.Create();

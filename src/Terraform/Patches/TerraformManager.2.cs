@@ -628,7 +628,7 @@ namespace Terraform.Patches
         }
 
         private static void DecodeCellKey(long key, out int worldX, out int worldZ) {
-            worldX = (int)(key >> PaintBandCount);
+            worldX = (int)(key >> 32);
             worldZ = (int)(key & 0xFFFFFFFFL);
         }
 
