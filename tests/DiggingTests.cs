@@ -74,9 +74,12 @@ namespace Terraform.Tests
             RaycastHit mound = Down(at.x, at.z);
             Assert.NotNull(mound.collider.GetComponent<VoxelSurface>());
             Assert.True(mound.point.y > oldGround);
+            // A pickaxe dig into the mound sinks it about as deep as one into fresh ground, not once per shared corner.
+            test.Run("equip pickaxe", "aim 13 41 13", "attack", "wait 1", "equip hoe");
+            Assert.True(Down(at.x, at.z).point.y > mound.point.y - 2f);
 
             test.Run("aim 20 40.5 12", "hoe level", "hoe smooth");
-            Assert.Equal(new[] { "Raise", "Level", "Smooth" }, Modes(test.Log));
+            Assert.Equal(new[] { "Raise", "Surface", "Level", "Smooth" }, Modes(test.Log));
 
             Assert.True(tm.PerformDigAt(new Vector3(20f, 35f, 20f)));
             RaycastHit tunnelFloor = Physics.Raycast(new Vector3(20f, 35.5f, 20f), Vector3.down, out RaycastHit f, 3f) ? f : default;

@@ -108,6 +108,13 @@ namespace Terraform.Tests
             UnityEngine.Object.FindObjectsByType<VoxelZone>(FindObjectsSortMode.None).Single(z => z.ChunkKey == Chunk00 && z != first).SendDig(Dig);
             test.Run("wait 3");
             Assert.Equal(4, first.ReadState().Digs.Count);
+
+            // So does one that loses with a dig not saved yet, to a rival whose id comes first.
+            test.Run("aim 14 40 9", "attack");
+            ZDO rival = VoxelZone.CreateDetached(first.transform.position, other.Encode());
+            rival.m_uid = new ZDOID(rival.m_uid.UserID - 1, rival.m_uid.ID);
+            test.Run("wait 3");
+            Assert.Equal(6, Zone(Chunk00).ReadState().Digs.Count);
         }
 
         // A non-owner's dig is not written by it; the owner applies digs sent to it, queueing them until the chunk is built.

@@ -33,6 +33,8 @@ namespace Terraform.Patches
             int outOfChunk = 0;
             int interiorNodes = 0;
             int boundaryNodes = 0;
+            // Corners are shared by up to four punched cells; each is carved once, from the surface before this dig.
+            bool[,] carved = new bool[65, 65];
 
             for (int wcZ = worldCellMinZ; wcZ <= worldCellMaxZ; wcZ++) {
                 for (int wcX = worldCellMinX; wcX <= worldCellMaxX; wcX++) {
@@ -53,6 +55,8 @@ namespace Terraform.Patches
                                 || !IsCurrentCellPunched(cornerX, cornerZ - 1)
                                 || !IsCurrentCellPunched(cornerX - 1, cornerZ - 1);
                             if (boundaryNode) boundaryNodes++; else interiorNodes++;
+                            if (carved[vx, vz]) continue;
+                            carved[vx, vz] = true;
 
                             float naturalMeshY = ColumnTopY(data, vx, vz,
                                 SampleHeightmapMeshY(data.Heightmap,
