@@ -128,11 +128,10 @@ namespace Terraform.Water
             AttachTo(camera);
             EnsureTarget(camera, waterMaterial);
             _commands.Clear();
-            // There are no placed volumes in range: nothing to draw.
-            if (renderers.Count == 0) return true;
-
             _commands.SetRenderTarget(_target);
             _commands.DrawProcedural(Matrix4x4.identity, _depthMaterial, CopyPass, MeshTopology.Triangles, 3);
+            // There are no placed volumes in range: the bound texture is the camera's depth alone.
+            if (renderers.Count == 0) return true;
             foreach (var renderer in renderers) _commands.DrawRenderer(renderer, _depthMaterial, 0, WaterPass);
             return true;
         }
