@@ -118,16 +118,16 @@ namespace Terraform.Tests
             using var test = new TestWorld();
             Vector3 p = Ground(8f, 8f);
             ZDOID area = MakeVolume(p).GetComponent<ZNetView>().GetZDO().m_uid;
-            Assert.True(PlacedWater.TryPlanPour(p, out BucketAction action, out ZDOID dug));
-            Assert.Equal((BucketAction.Pour, area), (action, dug));
+            Assert.True(PlacedWater.TryPlanPour(p, out BucketAction action, out ZDOID planned));
+            Assert.Equal((BucketAction.Pour, area), (action, planned));
             Assert.False(PlacedWater.TryPlanCollect(p, out _, out _));
             PlacedWater.SendTransfer(area, 1, true, p, 4f);
-            Assert.True(PlacedWater.TryPlanCollect(p, out action, out dug));
-            Assert.Equal((BucketAction.Collect, area), (action, dug));
+            Assert.True(PlacedWater.TryPlanCollect(p, out action, out planned));
+            Assert.Equal((BucketAction.Collect, area), (action, planned));
 
             Vector3 lake = new Vector3(64f, 25f, 0f);
-            Assert.True(PlacedWater.TryPlanPour(lake, out action, out dug));
-            Assert.Equal((BucketAction.NaturalPour, ZDOID.None), (action, dug));
+            Assert.True(PlacedWater.TryPlanPour(lake, out action, out planned));
+            Assert.Equal((BucketAction.NaturalPour, ZDOID.None), (action, planned));
             Assert.True(PlacedWater.TryPlanCollect(lake, out action, out _));
             Assert.Equal(BucketAction.NaturalFill, action);
 

@@ -48,7 +48,7 @@ namespace Terraform.Patches
             // Near digs, fall back to the minimum near plane whenever camera-blocking geometry lies
             // within reach of the largest near plane's corners.
             float reach = NearPlaneCornerReach(___m_camera, __instance.m_nearClipPlaneMax);
-            if (!Physics.CheckSphere(camPos, reach, (int)__instance.m_blockCameraMask))
+            if (!Physics.CheckSphere(camPos, reach, __instance.m_blockCameraMask))
                 return;
 
             ___m_camera.nearClipPlane = __instance.m_nearClipPlaneMin;
@@ -86,7 +86,7 @@ namespace Terraform.Patches
             if (distance < 0.0001f)
                 return;
             Vector3 dir = delta / distance;
-            if (!Physics.SphereCast(eye, __instance.m_raycastWidth, dir, out RaycastHit hit, distance, (int)__instance.m_blockCameraMask))
+            if (!Physics.SphereCast(eye, __instance.m_raycastWidth, dir, out RaycastHit hit, distance, __instance.m_blockCameraMask))
                 return;
 
             __result = eye + dir * hit.distance;

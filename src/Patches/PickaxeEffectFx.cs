@@ -56,12 +56,12 @@ namespace Terraform.Patches
                 _sfxRockDestroyed = ZNetScene.instance.GetPrefab(SfxRockDestroyedName);
             }
 
-            if ((bool)_vfxPlaceDigg)
+            if (_vfxPlaceDigg)
             {
                 Object.Destroy(Object.Instantiate(_vfxPlaceDigg, point, rot), 5f);
             }
 
-            if ((bool)_sfxRockDestroyed)
+            if (_sfxRockDestroyed)
             {
                 Object.Destroy(Object.Instantiate(_sfxRockDestroyed, point, rot), 5f);
             }

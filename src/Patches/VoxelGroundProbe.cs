@@ -59,10 +59,10 @@ namespace Terraform.Patches
             float bestY = 0f;
             float bestDelta = float.MaxValue;
             TerraformManager tm = TerraformManager.Instance;
-            bool depressed = tm != null && tm.IsReplaced(p);
+            bool inReplacedCell = tm != null && tm.IsReplaced(p);
 
             bool hasTerrain = Heightmap.GetHeight(p, out float tH);
-            if (hasTerrain && !depressed)
+            if (hasTerrain && !inReplacedCell)
             {
                 found = true;
                 bestY = tH;
@@ -197,7 +197,7 @@ namespace Terraform.Patches
             if (TerraformManager.Instance.IsTileOverCaveBelowSeaLevel(center, __instance.m_tileSize))
             {
                 _stashedWaterLayers = __instance.m_waterLayers;
-                __instance.m_waterLayers = (LayerMask)0;
+                __instance.m_waterLayers = 0;
                 _didStash = true;
             }
 

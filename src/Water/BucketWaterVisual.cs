@@ -15,10 +15,10 @@ namespace Terraform.Patches
         private void Start()
         {
             // A dropped item answers from its own data once.
-            ItemDrop heldCopy = GetComponentInParent<ItemDrop>();
-            if (heldCopy != null)
+            ItemDrop droppedItem = GetComponentInParent<ItemDrop>();
+            if (droppedItem != null)
             {
-                Water.enabled = WaterBucket.HasWater(heldCopy.m_itemData);
+                Water.enabled = WaterBucket.HasWater(droppedItem.m_itemData);
                 enabled = false;
                 return;
             }

@@ -312,15 +312,15 @@ namespace Terraform.Patches
             }
 
             if (!(pour
-                ? PlacedWater.TryPlanPour(target, out BucketAction action, out ZDOID dug)
-                : PlacedWater.TryPlanCollect(target, out action, out dug)))
+                ? PlacedWater.TryPlanPour(target, out BucketAction action, out ZDOID area)
+                : PlacedWater.TryPlanCollect(target, out action, out area)))
             {
                 Tell(player, pour ? "The water has nowhere to settle here." : "No water is available here.");
                 return true;
             }
 
             LastTarget[id] = target;
-            ZRoutedRpc.instance.InvokeRoutedRPC("tfm_BucketBegin", id, (int)action, dug, target);
+            ZRoutedRpc.instance.InvokeRoutedRPC(BucketLedger.BeginRpc, id, (int)action, area, target);
             return true;
         }
 
@@ -422,7 +422,7 @@ namespace Terraform.Patches
         private static void SendHello(ItemDrop.ItemData item, long id)
         {
             LastHello[id] = Time.time;
-            ZRoutedRpc.instance.InvokeRoutedRPC("tfm_BucketHello", id, Amount(item));
+            ZRoutedRpc.instance.InvokeRoutedRPC(BucketLedger.HelloRpc, id, Amount(item));
         }
 
         private static ItemDrop.ItemData FindBucket(Player player, long id)

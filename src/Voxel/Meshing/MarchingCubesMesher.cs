@@ -21,13 +21,10 @@ namespace Terraform.Voxel.Meshing
             // Key: three 20-bit quantised coords packed into one long.
             var cache = new Dictionary<long, int>();
 
-            const int cx2 = VoxelChunk.SIZE; // cells 0..63 cover samples 0..64
-            const int cy2 = VoxelChunk.SIZE;
-            const int cz2 = VoxelChunk.SIZE;
-
-            for (int cz = 0; cz < cz2; cz++)
-                for (int cy = 0; cy < cy2; cy++)
-                    for (int cx = 0; cx < cx2; cx++)
+            // cells 0..63 cover samples 0..64
+            for (int cz = 0; cz < VoxelChunk.SIZE; cz++)
+                for (int cy = 0; cy < VoxelChunk.SIZE; cy++)
+                    for (int cx = 0; cx < VoxelChunk.SIZE; cx++)
                         ProcessCell(chunk, input, cx, cy, cz, data, cache);
 
             return data;
