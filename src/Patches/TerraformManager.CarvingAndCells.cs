@@ -16,7 +16,7 @@ namespace Terraform.Patches
             int originY = Mathf.RoundToInt(meshPos.y);
             int originZ = Mathf.RoundToInt(meshPos.z);
             float outerRadius = radius * OuterRadiusMultiplier;
-            float innerProtectRadius = radius * BowlRadiusMultiplier;
+            float bowlRadius = radius * BowlRadiusMultiplier;
             float shelfHeight = radius * ShelfDepthMultiplier;
 
             int worldCellMinX = Mathf.FloorToInt(worldPos.x - outerRadius);
@@ -66,15 +66,15 @@ namespace Terraform.Patches
                             float dz = cornerZ - worldPos.z;
                             float horizontalDist = Mathf.Sqrt(dx * dx + dz * dz);
                             float cellDist = outerRadius - horizontalDist;
-                            float cellBlend = outerRadius - innerProtectRadius + 1f;
-                            float shelf01 = Mathf.Clamp01(cellDist / Mathf.Max(cellBlend, SeedSurfaceValue));
+                            float cellBlend = outerRadius - bowlRadius + 1f;
+                            float shelf01 = Mathf.Clamp01(cellDist / Mathf.Max(cellBlend, 0.001f));
                             float shelfDrop = shelf01 * shelf01 * (3f - 2f * shelf01) * shelfHeight;
 
-                            float boundaryCrater = CraterRadiusAt(cornerX, cornerZ, innerProtectRadius);
+                            float boundaryCrater = CraterRadiusAt(cornerX, cornerZ, bowlRadius);
                             float craterDepth = 0f;
                             if (horizontalDist < boundaryCrater) {
-                                float crater01 = horizontalDist / Mathf.Max(boundaryCrater, SeedSurfaceValue);
-                                craterDepth = radius * 0.5f * (1f - Mathf.Pow(crater01, 2f));
+                                float crater01 = horizontalDist / Mathf.Max(boundaryCrater, 0.001f);
+                                craterDepth = radius * BowlDepthMultiplier * (1f - Mathf.Pow(crater01, BowlFalloffExponent));
                             }
 
                             float totalDrop = shelfDrop + craterDepth;
@@ -95,10 +95,9 @@ namespace Terraform.Patches
                                 } else if (wcY > naturalMeshY) {
                                     sampleVal = 1f; // above the natural surface is air
                                 } else {
-                                    sampleVal = Mathf.Clamp(wcY - floorY + 0.05f, -1f, 1f);
+                                    sampleVal = Mathf.Clamp(wcY - floorY + SdfBias, -1f, 1f);
                                 }
-                                VoxelCell cell = data.Chunk.Get(vx, vyLocal, vz);
-                                float existing = cell.Value;
+                                float existing = data.Chunk.Get(vx, vyLocal, vz).Value;
                                 if (sampleVal <= existing) continue;
                                 data.Chunk.Write(vx, vyLocal, vz, sampleVal);
                             }
@@ -128,7 +127,7 @@ namespace Terraform.Patches
 
             // Bounding box: horizontal radius = largest sphere radius + funnelHeight;
             //               vertical = [-largest sphere radius, +max(sphere radius, funnelHeight)].
-            float horizontalRadius = PickaxeRadius + PickaxeNoiseAmplitude + funnelHeight * 1f;
+            float horizontalRadius = PickaxeRadius + PickaxeNoiseAmplitude + funnelHeight / OpenHoleFunnelSlope;
             float verticalMin = PickaxeRadius + PickaxeNoiseAmplitude;
             float verticalMax = funnelHeight;
 
@@ -160,7 +159,7 @@ namespace Terraform.Patches
 
                         // Euclidean 3D distance, so the carved shape is a true
                         // sphere rather than one capped at the surface.
-                        float dist3d = Mathf.Sqrt(dx * dx + rise / 1f * (rise / 1f) + dz * dz);
+                        float dist3d = Mathf.Sqrt(dx * dx + rise / PickaxeHeightMultiplier * (rise / PickaxeHeightMultiplier) + dz * dz);
 
                         // Noise-perturbed sphere radius.
                         float noiseVal = PickaxeNoiseAt(wcX, wcY, wcZ);
@@ -196,7 +195,7 @@ namespace Terraform.Patches
         // 0..funnelHeight above the epicentre it returns -1.
         private static float FunnelSdf(float dx, float rise, float dz, float baseRadius, float funnelHeight) {
             if (rise < 0f || rise > funnelHeight) return -1f;
-            float r = baseRadius + rise * 1f;
+            float r = baseRadius + rise / OpenHoleFunnelSlope;
             float rH = Mathf.Sqrt(dx * dx + dz * dz);
             return (r - rH) / Mathf.Sqrt(2f);
         }
@@ -214,17 +213,17 @@ namespace Terraform.Patches
             float dist = delta.magnitude;
             if (dist > r) return 0f;
             if (dig.Mode == DigMode.Level) return 1f;
-            return 1f - Mathf.Pow(Mathf.Clamp01(dist / r), 3f);
+            return 1f - Mathf.Pow(Mathf.Clamp01(dist / r), SmoothPower);
         }
 
         // Moves the voxel field toward the plane through the aimed point with the
         // aimed face's normal, weighted by FlattenWeight and clamped to ±1.
         private void FlattenTowardPlane(ChunkRenderData data, DigRecord dig) {
             Vector3 center = dig.WorldPos;
-            Vector3 normal = dig.Normal.sqrMagnitude > SeedSurfaceValue ? dig.Normal.normalized : Vector3.up;
+            Vector3 normal = dig.Normal.sqrMagnitude > 0.001f ? dig.Normal.normalized : Vector3.up;
             float r = dig.Radius;
             // Smooth moves each sample by at most 0.5 per pass.
-            float maxAmount = dig.Mode == DigMode.Smooth ? 0.5f : 8f;
+            float maxAmount = dig.Mode == DigMode.Smooth ? SmoothMaxStep : LevelMaxStep;
 
             Vector3 meshPos = data.MeshObject.transform.position;
             int originX = Mathf.RoundToInt(meshPos.x);
@@ -245,7 +244,7 @@ namespace Terraform.Patches
                         Vector3 delta = new Vector3(originX + vx - center.x, originY + vy - center.y, originZ + vz - center.z);
                         float localWeight = FlattenWeight(dig, delta);
                         if (localWeight <= 0f) continue;
-                        float planeDistance = Mathf.Clamp(Vector3.Dot(delta, normal) + 0.05f, -1f, 1f);
+                        float planeDistance = Mathf.Clamp(Vector3.Dot(delta, normal) + SdfBias, -1f, 1f);
                         float existing = data.Chunk.Get(vx, vy, vz).Value;
                         float correction = Mathf.Clamp((planeDistance - existing) * localWeight, -maxAmount, maxAmount);
                         float sampleVal = Mathf.Clamp(existing + correction, -1f, 1f);
@@ -280,7 +279,7 @@ namespace Terraform.Patches
             float verticalRadius = dig.Height > 0f ? dig.Height : RaiseVerticalRadius(radius);
             // Interior distances are scaled by the shorter semi-axis.
             float shapeScale = Mathf.Min(verticalRadius, outerRadius);
-            Vector3 normal = recordedNormal.sqrMagnitude > SeedSurfaceValue ? recordedNormal.normalized : Vector3.up;
+            Vector3 normal = recordedNormal.sqrMagnitude > 0.001f ? recordedNormal.normalized : Vector3.up;
             // Vertical extent of the ellipsoid once tilted along the normal.
             float axisY2 = normal.y * normal.y;
             float verticalExtent = Mathf.Sqrt(
@@ -300,8 +299,8 @@ namespace Terraform.Patches
                 // (below 1 inside).
                 float along = Vector3.Dot(delta, normal);
                 float perpendicular = Mathf.Sqrt(Mathf.Max(0f, delta.sqrMagnitude - along * along))
-                    / Mathf.Max(outerRadius, SeedSurfaceValue);
-                float lift = along / Mathf.Max(verticalRadius, SeedSurfaceValue);
+                    / Mathf.Max(outerRadius, 0.001f);
+                float lift = along / Mathf.Max(verticalRadius, 0.001f);
                 float ellipsoidScale = Mathf.Sqrt(perpendicular * perpendicular + lift * lift);
                 return MoundShapeDistance(ellipsoidScale, delta.magnitude, shapeScale);
             }
@@ -329,17 +328,16 @@ namespace Terraform.Patches
                             float dz = cornerZ - worldPos.z;
                             // The column covers the ellipsoid's full vertical extent;
                             // only samples inside the shell are written.
-                            int surfaceY = Mathf.FloorToInt(worldPos.y - verticalExtent) - 1;
-                            int maxVYnative = Mathf.Min(64, Mathf.CeilToInt(worldPos.y + verticalExtent) + 2 - originY);
-                            int minVYLocal = Mathf.Max(ProtectedYLocalExclusive(originY), surfaceY - originY);
-                            int maxVYLocal = maxVYnative;
+                            int bottomY = Mathf.FloorToInt(worldPos.y - verticalExtent) - 1;
+                            int maxVYLocal = Mathf.Min(64, Mathf.CeilToInt(worldPos.y + verticalExtent) + 2 - originY);
+                            int minVYLocal = Mathf.Max(ProtectedYLocalExclusive(originY), bottomY - originY);
 
                             for (int vyLocal = minVYLocal; vyLocal <= maxVYLocal; vyLocal++) {
                                 int wcY = originY + vyLocal;
                                 float bodyDistance = EllipsoidMoundDistance(
                                     new Vector3(dx, wcY - worldPos.y, dz));
                                 if (bodyDistance >= 1f) continue;
-                                float sdfValue = Mathf.Clamp(bodyDistance + 0.05f, -1f, 1f);
+                                float sdfValue = Mathf.Clamp(bodyDistance + SdfBias, -1f, 1f);
                                 VoxelCell cell = data.Chunk.Get(vx, vyLocal, vz);
                                 if (sdfValue >= cell.Value) continue;
                                 data.Chunk.Write(vx, vyLocal, vz, sdfValue);
@@ -398,7 +396,7 @@ namespace Terraform.Patches
                 return;
             }
 
-            Vector3 jittered = position + Random.insideUnitSphere * 0.3f;
+            Vector3 jittered = position + Random.insideUnitSphere * StoneDropScatter;
             ItemDrop drop = Object.Instantiate(prefab, jittered, Quaternion.identity).GetComponent<ItemDrop>();
             if (drop == null) return;
             ItemDrop.OnCreateNew(drop, false);
@@ -485,7 +483,7 @@ namespace Terraform.Patches
                         paintComp = hm.GetAndCreateTerrainCompiler();
                     }
                     if (paintComp == null) return 0;
-                    if (paintComp.IsOwner()) PaintDirtCleared(paintComp, worldPos, 1f);
+                    if (paintComp.IsOwner()) PaintDirtCleared(paintComp, worldPos, OpenedCellPaintRadius);
                     else DirtPaintOp.Request(paintComp, worldPos);
                     opened++;
                 }
@@ -544,11 +542,11 @@ namespace Terraform.Patches
                 ResetGrassOverCells(originX, originZ, minChangedCx, maxChangedCx, minChangedCz, maxChangedCz);
             }
             if (VerboseLogs) {
-                int count2 = 0;
+                int replacedTotal = 0;
                 for (int i = 0; i < data.CellReplaced.Length; i++) {
-                    if (data.CellReplaced[i]) count2++;
+                    if (data.CellReplaced[i]) replacedTotal++;
                 }
-                DebugLog($"[cells] hm={hm.gameObject.name} replaced={count2} changed={count}");
+                DebugLog($"[cells] hm={hm.gameObject.name} replaced={replacedTotal} changed={count}");
             }
             return count;
         }
@@ -596,8 +594,8 @@ namespace Terraform.Patches
             for (int corner = 0; corner < 4; corner++) {
                 int vx = cx + (corner & 1);
                 int vz = cz + (corner >> 1);
-                float hm = heights[vz * stride + vx] + hmY;
-                if (VoxelTopSurfaceY(data, vx, vz, hm) < hm - 0.5f) return true;
+                float heightmapY = heights[vz * stride + vx] + hmY;
+                if (VoxelTopSurfaceY(data, vx, vz, heightmapY) < heightmapY - CraterMinDepth) return true;
             }
             return false;
         }
@@ -660,8 +658,8 @@ namespace Terraform.Patches
 
         private void ApplyLodHoles(List<long> cellKeys) {
             // Every LOD heightmap covering a changed cell re-syncs that cell's hole.
-            foreach (Heightmap owner in Heightmap.GetAllHeightmaps()) {
-                if (!IsLodHeightmap(owner)) continue;
+            foreach (Heightmap lod in Heightmap.GetAllHeightmaps()) {
+                if (!IsLodHeightmap(lod)) continue;
                 bool changed = false;
                 foreach (long key in cellKeys) {
                     int worldX;
@@ -669,11 +667,11 @@ namespace Terraform.Patches
                     DecodeCellKey(key, out worldX, out worldZ);
                     int nodeX;
                     int nodeZ;
-                    if (!TryWorldToHeightmapCell(owner,
+                    if (!TryWorldToHeightmapCell(lod,
                             new Vector3(worldX + 0.5f, 0f, worldZ + 0.5f), out nodeX, out nodeZ)) continue;
-                    changed |= SyncLodCell(owner, nodeX, nodeZ);
+                    changed |= SyncLodCell(lod, nodeX, nodeZ);
                 }
-                if (changed) owner.Poke(false);
+                if (changed) lod.Poke(false);
             }
         }
 

@@ -123,7 +123,7 @@ namespace Terraform.Patches
         private static FieldInfo _materialInstanceField;
         private static FieldInfo _paintMaskField;
         private static FieldInfo _cornerBiomesField;
-        private static FieldInfo _renderMeshField2;
+        private static FieldInfo _renderMeshField;
 
         // Raise and Shift+raise (world-plane plateau) may lift up to 4 m.
         private const float RaiseLiftMaxRise = 4f;
@@ -377,12 +377,12 @@ namespace Terraform.Patches
 
         public bool ShouldSuppressUnderWorldCheck(Vector3 worldPos)
         {
-            if (!OriginalHeight(worldPos, out float hm))
+            if (!OriginalHeight(worldPos, out float nativeY))
             {
                 return false;
             }
 
-            if (worldPos.y >= hm - UndergroundEnterMarginY)
+            if (worldPos.y >= nativeY - UndergroundEnterMarginY)
             {
                 return true;
             }
@@ -554,8 +554,8 @@ namespace Terraform.Patches
                     data.FillLight = fill;
                 }
 
-                int chunkOriginX = Mathf.RoundToInt(hm.transform.position.x - PaintBandCount);
-                int chunkOriginZ = Mathf.RoundToInt(hm.transform.position.z - PaintBandCount);
+                int chunkOriginX = Mathf.RoundToInt(hm.transform.position.x - 32);
+                int chunkOriginZ = Mathf.RoundToInt(hm.transform.position.z - 32);
                 long chunkKey = ChunkKey(chunkOriginX, chunkOriginZ);
                 data.ChunkKey = chunkKey;
 
@@ -649,7 +649,7 @@ namespace Terraform.Patches
         private static void PlaceChunkWindow(ChunkRenderData data, float terrainHeight)
         {
             data.TerrainHeight = terrainHeight;
-            data.MeshObject.transform.localPosition = new Vector3(-PaintBandCount, terrainHeight - data.Heightmap.transform.position.y - PaintBandCount, -PaintBandCount);
+            data.MeshObject.transform.localPosition = new Vector3(-32, terrainHeight - data.Heightmap.transform.position.y - 32, -32);
         }
 
         // Restores a chunk to its post-construction state.
@@ -754,11 +754,11 @@ namespace Terraform.Patches
             {
                 if (_ignoredHmCols.Count > 0)
                 {
-                    foreach (MeshCollider hIt in _ignoredHmCols)
+                    foreach (MeshCollider hmCol in _ignoredHmCols)
                     {
-                        if (hIt != null && _ignoredPlayerCol != null)
+                        if (hmCol != null && _ignoredPlayerCol != null)
                         {
-                            UnityEngine.Physics.IgnoreCollision(_ignoredPlayerCol, hIt, false);
+                            UnityEngine.Physics.IgnoreCollision(_ignoredPlayerCol, hmCol, false);
                         }
                     }
 

@@ -98,7 +98,7 @@ namespace Terraform.Patches
         private void ToggleHideHeightmaps()
         {
             _debugHideHeightmaps = !_debugHideHeightmaps;
-            if (_renderMeshField2 == null) _renderMeshField2 = AccessTools.Field(typeof(Heightmap), "m_renderMesh");
+            if (_renderMeshField == null) _renderMeshField = AccessTools.Field(typeof(Heightmap), "m_renderMesh");
             int count = 0;
             foreach (var hm in FindObjectsByType<Heightmap>(FindObjectsSortMode.None))
             {
@@ -107,7 +107,7 @@ namespace Terraform.Patches
                     // Null the render mesh reference. Heightmap still exists (so Physics, nav,
                     // GetHeight, FindHeightmap all keep working) but the renderer has no mesh to
                     // draw. The MeshRenderer component stays so we can flip it back on later.
-                    _renderMeshField2.SetValue(hm, null);
+                    _renderMeshField.SetValue(hm, null);
                     count++;
                 }
                 else
@@ -429,7 +429,7 @@ namespace Terraform.Patches
                             holeCell.z + RimNeighbours[i].y * cellSize);
                         if (!TryGetLipY(hm, rim, blockMask, out rim.y)) continue;
                         edges++;
-                        if (rim.y - surfaceY < 0.6f)
+                        if (rim.y - surfaceY < RimLinkMinDrop)
                         {
                             RimLinkResultCounts[(int)RimLinkResult.Shallow]++;
                             continue;
@@ -464,24 +464,24 @@ namespace Terraform.Patches
         {
             link = default;
             // 1. Top: snap the rim point onto the navmesh.
-            if (!NavMesh.SamplePosition(rim, out var top, agentRadius + 1f, filter)) return RimLinkResult.NoTop;
-            if (Mathf.Abs(top.position.y - rim.y) > 1f) return RimLinkResult.TopSnapY; // snapped to a different level
+            if (!NavMesh.SamplePosition(rim, out var top, agentRadius + RimLinkTopSampleSlack, filter)) return RimLinkResult.NoTop;
+            if (Mathf.Abs(top.position.y - rim.y) > RimLinkMaxSnapY) return RimLinkResult.TopSnapY; // snapped to a different level
             // 2. Bottom: raycast down just inside the hole to find the floor.
             var inside = new Vector3(holeCell.x - rim.x, 0f, holeCell.z - rim.z);
             float halfCell = inside.magnitude * 0.5f;
             if (!TryFindLanding(rim, inside.normalized, halfCell, blockMask, out var landing))
                 return RimLinkResult.NoFloor;
             // 3. Bottom: snap onto its navmesh.
-            if (!NavMesh.SamplePosition(landing, out var bottom, 2f, filter)) return RimLinkResult.NoBottom;
-            if (Mathf.Abs(bottom.position.y - landing.y) > 1f) return RimLinkResult.BottomSnapY; // snapped to a different level
+            if (!NavMesh.SamplePosition(landing, out var bottom, RimLinkFloorSample, filter)) return RimLinkResult.NoBottom;
+            if (Mathf.Abs(bottom.position.y - landing.y) > RimLinkMaxSnapY) return RimLinkResult.BottomSnapY; // snapped to a different level
             // 4. The drop must be deep enough and clear of obstacles.
-            if (top.position.y - bottom.position.y < 0.6f) return RimLinkResult.Shallow;
+            if (top.position.y - bottom.position.y < RimLinkMinDrop) return RimLinkResult.Shallow;
             if (!HasDropClearance(top.position, landing, blockMask)) return RimLinkResult.Blocked;
             link = NavMesh.AddLink(new NavMeshLinkData {
                 startPosition = top.position,
                 endPosition = bottom.position,
-                width = 1f,
-                costModifier = 8f,
+                width = RimLinkWidth,
+                costModifier = RimLinkCost,
                 bidirectional = false,
                 agentTypeID = filter.agentTypeID,
                 area = 2
@@ -496,12 +496,12 @@ namespace Terraform.Patches
             int blockMask, out Vector3 landing)
         {
             // Up to 3 steps of 0.5m inward past the half-cell offset.
-            for (int step = 1; step <= 3; step++)
+            for (int step = 1; step <= RimLinkLandingColumns; step++)
             {
-                var origin = rim + inward * (halfCell + step * 0.5f);
-                origin.y = rim.y + 1f;
-                if (Physics.Raycast(origin, Vector3.down, out var hit, 64f, blockMask, QueryTriggerInteraction.Ignore)
-                    && VoxelGroundProbe.IsVoxelHit(hit) && hit.normal.y > 0.5f)
+                var origin = rim + inward * (halfCell + step * RimLinkLandingStep);
+                origin.y = rim.y + RimLinkFloorProbeUp;
+                if (Physics.Raycast(origin, Vector3.down, out var hit, RimLinkFloorProbe, blockMask, QueryTriggerInteraction.Ignore)
+                    && VoxelGroundProbe.IsVoxelHit(hit) && hit.normal.y > RimLinkMinFloorNormalY)
                 {
                     landing = hit.point;
                     return true;
@@ -514,7 +514,7 @@ namespace Terraform.Patches
         // Clear line from 1m above the top point to the same height above the landing.
         private static bool HasDropClearance(Vector3 top, Vector3 landing, int blockMask)
         {
-            var from = top + Vector3.up * 1f;
+            var from = top + Vector3.up * RimLinkClearance;
             var to = new Vector3(landing.x, from.y, landing.z);
             return !Physics.Linecast(from, to, blockMask, QueryTriggerInteraction.Ignore);
         }

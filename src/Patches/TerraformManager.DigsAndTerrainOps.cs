@@ -97,12 +97,12 @@ namespace Terraform.Patches
                     continue;
                 }
 
-                if (!TryFindAirAbove(position, 4f, out float airY))
+                if (!TryFindAirAbove(position, RaiseLiftMaxRise, out float airY))
                 {
                     continue;
                 }
 
-                Vector3 lifted = new Vector3(position.x, airY + 0.05f, position.z);
+                Vector3 lifted = new Vector3(position.x, airY + RaiseLiftClearance, position.z);
                 character.transform.position = lifted;
                 Rigidbody body = character.GetComponent<Rigidbody>();
                 if (body != null)
@@ -186,7 +186,7 @@ namespace Terraform.Patches
             }
 
             Vector3 digPos = new Vector3(worldPos.x, player.transform.position.y, worldPos.z);
-            Dig(digPos, 3f, DigMode.Smooth);
+            Dig(digPos, SmoothRadius, DigMode.Smooth);
 
             if (_showDebugGrid)
             {
@@ -347,7 +347,7 @@ namespace Terraform.Patches
 
         private bool PlacementSurfaceMatches(Vector3 opPos)
         {
-            return _hasPlacementSurface && HorizontalDistance(_placementSurfacePoint, opPos) < 0.05f;
+            return _hasPlacementSurface && HorizontalDistance(_placementSurfacePoint, opPos) < PlacementSurfaceMatchXZ;
         }
 
         /// <summary>
@@ -368,7 +368,7 @@ namespace Terraform.Patches
             Vector3 opPos, out Vector3 point, out Vector3 normal)
         {
             return TryGetPlacementSurface(opPos, out point, out normal)
-                && normal.y < 0.5f;
+                && normal.y < GroundOpNormalMinY;
         }
 
         /// <summary>
@@ -397,7 +397,7 @@ namespace Terraform.Patches
                 point,
                 normal,
                 settings.m_raiseRadius * HoeRaiseRadiusScale / OuterRadiusMultiplier,
-                settings.m_raiseDelta * 0.6f);
+                settings.m_raiseDelta * HoeRaiseHeightScale);
         }
 
         private static float HorizontalDistance(Vector3 a, Vector3 b)
@@ -418,8 +418,8 @@ namespace Terraform.Patches
                 return false;
             }
 
-            Vector3 origin = target + Vector3.up * 64f;
-            float distance = 63.7f;
+            Vector3 origin = target + Vector3.up * CeilingProbeHeight;
+            float distance = CeilingProbeHeight - CeilingProbeClearance;
             int hitCount = Physics.RaycastNonAlloc(
                 origin, Vector3.down, _ceilingHits, distance, VoxelGroundProbe.TerrainAndPieceMask);
             for (int i = 0; i < hitCount; i++)
@@ -447,7 +447,7 @@ namespace Terraform.Patches
 
         private static int PaintBandOf(float localY)
         {
-            return Mathf.Clamp(Mathf.FloorToInt(localY / 2f), 0, 31);
+            return Mathf.Clamp(Mathf.FloorToInt(localY / PaintBandHeight), 0, PaintBandCount - 1);
         }
 
         public void PaintUnderground(Vector3 worldPos, float radius, TerrainModifier.PaintType type)
@@ -498,8 +498,8 @@ namespace Terraform.Patches
             int maxX = Mathf.Min(64, Mathf.CeilToInt(local.x + radius));
             int minZ = Mathf.Max(0, Mathf.FloorToInt(local.z - radius));
             int maxZ = Mathf.Min(64, Mathf.CeilToInt(local.z + radius));
-            int minY = Mathf.Max(0, Mathf.FloorToInt(local.y - 1.5f));
-            int maxY = Mathf.Min(64, Mathf.CeilToInt(local.y + 1.5f));
+            int minY = Mathf.Max(0, Mathf.FloorToInt(local.y - UndergroundPaintVerticalReach));
+            int maxY = Mathf.Min(64, Mathf.CeilToInt(local.y + UndergroundPaintVerticalReach));
             if (minX > maxX || minZ > maxZ || minY > maxY)
             {
                 return false;
@@ -623,8 +623,8 @@ namespace Terraform.Patches
             for (int i = 0; i < _undergroundBasePixels.Length; i++)
             {
                 _undergroundBasePixels[i] = nativePixels != null && data.SurfaceSeamTexels[i]
-                    ? new Color32(nativePixels[i].r, 0, nativePixels[i].b, 255)
-                    : new Color32(255, 0, 0, 255);
+                    ? new Color32(nativePixels[i].r, 0, nativePixels[i].b, UndergroundMaskAlpha)
+                    : new Color32(UndergroundDirt, 0, 0, UndergroundMaskAlpha);
             }
         }
 
@@ -704,8 +704,8 @@ namespace Terraform.Patches
 
         private void WritePaintBandMask(Texture2D mask, Dictionary<int, byte> paved, int band)
         {
-            int minY = band * 2;
-            int maxY = Mathf.Min(64, minY + 2);
+            int minY = band * PaintBandHeight;
+            int maxY = Mathf.Min(64, minY + PaintBandHeight);
             for (int z = 0; z < PaintLatticeSize; z++)
             {
                 for (int x = 0; x < PaintLatticeSize; x++)
@@ -729,7 +729,7 @@ namespace Terraform.Patches
                         (byte)Mathf.RoundToInt(basePixel.r * (1f - blend)),
                         0,
                         (byte)Mathf.RoundToInt(Mathf.Lerp(basePixel.b, 255f, blend)),
-                        255);
+                        UndergroundMaskAlpha);
                 }
             }
 
@@ -802,9 +802,9 @@ namespace Terraform.Patches
 
         private static float PickaxeNoiseAt(float worldX, float worldY, float worldZ)
         {
-            float xy = Mathf.PerlinNoise(worldX * 0.6f, worldY * 0.6f);
-            float yz = Mathf.PerlinNoise(worldY * 0.6f, worldZ * 0.6f);
-            float zx = Mathf.PerlinNoise(worldZ * 0.6f, worldX * 0.6f);
+            float xy = Mathf.PerlinNoise(worldX * PickaxeNoiseFrequency, worldY * PickaxeNoiseFrequency);
+            float yz = Mathf.PerlinNoise(worldY * PickaxeNoiseFrequency, worldZ * PickaxeNoiseFrequency);
+            float zx = Mathf.PerlinNoise(worldZ * PickaxeNoiseFrequency, worldX * PickaxeNoiseFrequency);
             return ((xy + yz + zx) / 3f - 0.5f) * 2f;
         }
 
@@ -832,7 +832,7 @@ namespace Terraform.Patches
 
             Stopwatch perf = VerboseLogs ? Stopwatch.StartNew() : null;
             int chunksHit = 0;
-            float leakedDisplaced = 0f;
+            float solidRemoved = 0f;
             float dugRadius = Mathf.Max(
                 radius * OuterRadiusMultiplier,
                 DigFootprintRadius(record));
@@ -853,7 +853,7 @@ namespace Terraform.Patches
                 }
 
                 chunksHit++;
-                leakedDisplaced += ApplyDigToChunk(data, record);
+                solidRemoved += ApplyDigToChunk(data, record);
                 if (IsCarvingMode(mode))
                 {
                     PaintGroundOpenedByDig(data, record);
@@ -869,7 +869,7 @@ namespace Terraform.Patches
 
             FinishDig(record);
 
-            SettleStone(record, leakedDisplaced);
+            SettleStone(record, solidRemoved);
 
             if (perf != null)
             {
@@ -891,7 +891,7 @@ namespace Terraform.Patches
 
             CarveCrater(data, record);
 
-            float leakedDisplaced = data.Chunk.TakeSolidRemoved();
+            float solidRemoved = data.Chunk.TakeSolidRemoved();
             RefreshCellOwnership(data, CellRectForDig(data, record));
             RebuildMesh(data);
             if (VerboseLogs)
@@ -900,7 +900,7 @@ namespace Terraform.Patches
                     $"mode={record.Mode} terrainH={data.TerrainHeight:F1} history={chunkDigs.Count}");
             }
 
-            return leakedDisplaced;
+            return solidRemoved;
         }
 
         private void PaintGroundOpenedByDig(ChunkRenderData data, DigRecord record)
@@ -951,7 +951,7 @@ namespace Terraform.Patches
                     FlattenTowardPlane(data, dig);
                     break;
                 case DigMode.OpenHoleDeepen:
-                    CarvePickaxeSphere(data, dig.WorldPos, 1.5f);
+                    CarvePickaxeSphere(data, dig.WorldPos, OpenHoleFunnelHeight);
                     break;
                 default:
                     CarvePickaxeSphere(data, dig.WorldPos, 0f);

@@ -114,7 +114,7 @@ public partial class TerraformManager : MonoBehaviour
         public readonly List<int> WaterShaded;
         public readonly List<int> Underground;
         public readonly bool[] PaintedBands;
-        private readonly List<int>[] _bandIndices = new List<int>[32];
+        private readonly List<int>[] _bandIndices = new List<int>[PaintBandCount];
 
         public SubmeshSorter(ChunkRenderData data, bool[] paintedBands, int capacity)
         {
@@ -204,13 +204,13 @@ public partial class TerraformManager : MonoBehaviour
             }
 
             Mesh mesh = data.Mesh;
-            mesh.subMeshCount = 3 + data.SubmeshPaintBands.Count;
-            mesh.SetTriangles(Surface, 0, false);
-            mesh.SetTriangles(Underground, 1, false);
-            mesh.SetTriangles(WaterShaded, 2, false);
+            mesh.subMeshCount = FirstPaintBandSubmesh + data.SubmeshPaintBands.Count;
+            mesh.SetTriangles(Surface, SurfaceSubmesh, false);
+            mesh.SetTriangles(Underground, UndergroundSubmesh, false);
+            mesh.SetTriangles(WaterShaded, WaterShadedSubmesh, false);
             for (int i = 0; i < data.SubmeshPaintBands.Count; i++)
             {
-                mesh.SetTriangles(_bandIndices[data.SubmeshPaintBands[i]], 3 + i, false);
+                mesh.SetTriangles(_bandIndices[data.SubmeshPaintBands[i]], FirstPaintBandSubmesh + i, false);
             }
         }
     }

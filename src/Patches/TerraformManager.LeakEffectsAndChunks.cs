@@ -19,7 +19,7 @@ namespace Terraform.Patches
             Material fallMaterial = GetFallParticleMaterial();
             foreach (WaterStreamFall fall in _streamSolver.Falls)
             {
-                long key = ((long)fall.X << PaintBandCount) | (uint)fall.Z;
+                long key = ((long)fall.X << 32) | (uint)fall.Z;
                 if (fallMaterial == null || !_aliveFallKeys.Add(key))
                 {
                     continue;
@@ -57,8 +57,8 @@ namespace Terraform.Patches
             emitter.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
             ParticleSystem.MainModule main = emitter.main;
             main.simulationSpace = ParticleSystemSimulationSpace.World;
-            main.startSpeed = 1f;
-            main.startSize = new ParticleSystem.MinMaxCurve(PickaxeNoiseAmplitude, 0.7f);
+            main.startSpeed = FallStartSpeed;
+            main.startSize = new ParticleSystem.MinMaxCurve(0.35f, 0.7f);
             main.startColor = new Color(1f, 1f, 1f, 0.8f);
             main.gravityModifier = 1f;
             main.maxParticles = FallMaxParticles;
@@ -114,12 +114,12 @@ namespace Terraform.Patches
             bool splashFiredThisPass = false;
             foreach (WaterStreamFall fall in _streamSolver.Falls)
             {
-                if (fall.TopY - fall.BottomY < 1.5f)
+                if (fall.TopY - fall.BottomY < LandingVfxMinFall)
                 {
                     continue;
                 }
                 Vector3 landing = WaterStreamSolver.Center(fall.X, fall.Z, fall.BottomY);
-                long key = VfxKey(landing.x, landing.z, 2f);
+                long key = VfxKey(landing.x, landing.z, LandingVfxSpacing);
                 if (!_aliveVfxKeys.Add(key))
                 {
                     continue;
@@ -254,7 +254,7 @@ namespace Terraform.Patches
         {
             int x = Mathf.RoundToInt(worldX / spacing);
             int z = Mathf.RoundToInt(worldZ / spacing);
-            return ((long)x << PaintBandCount) | (uint)z;
+            return ((long)x << 32) | (uint)z;
         }
         private static void StripNetworkComponents(GameObject go)
         {
@@ -493,29 +493,29 @@ namespace Terraform.Patches
             int oy = Mathf.RoundToInt(chunkPos.y);
             int oz = Mathf.RoundToInt(chunkPos.z);
             long chunkKey = ChunkKey(ox, oz);
-            int backfills = 0;
-            int erases = 0;
+            int otherDigs = 0;
+            int surfaceDigs = 0;
             if (_chunkDigHistory.TryGetValue(chunkKey, out List<DigRecord> history))
             {
                 foreach (DigRecord rec in history)
                 {
                     if (rec.Mode == DigMode.Surface)
                     {
-                        erases++;
+                        surfaceDigs++;
                     }
                     else
                     {
-                        backfills++;
+                        otherDigs++;
                     }
                 }
             }
             int holes = 0;
             int holeWet = 0;
             int holeDry = 0;
-            float distBetween = data.Heightmap.m_width * data.Heightmap.m_scale * 0.5f;
+            float halfWidth = data.Heightmap.m_width * data.Heightmap.m_scale * 0.5f;
             Vector3 hmCenterWorld = data.Heightmap.transform.position;
-            float hmNegXWorld = hmCenterWorld.x - distBetween;
-            float hmNegZWorld = hmCenterWorld.z - distBetween;
+            float hmNegXWorld = hmCenterWorld.x - halfWidth;
+            float hmNegZWorld = hmCenterWorld.z - halfWidth;
             int logged = 0;
             foreach (var (cellX, cellZ) in HolePunchSystem.GetHoles(data.Heightmap))
             {
@@ -540,7 +540,7 @@ namespace Terraform.Patches
                 }
             }
             string tag = isPlayerChunk ? "[PLAYER]" : "";
-            TerraformPlugin.Log.LogInfo($"[leak-debug] chunk id={chunkId} {tag} origin=({ox},{oy},{oz}) distXZ={distToPlayer:F1} holes={holes} (lake={holeWet} land={holeDry}) digs={backfills}px+{erases}sf");
+            TerraformPlugin.Log.LogInfo($"[leak-debug] chunk id={chunkId} {tag} origin=({ox},{oy},{oz}) distXZ={distToPlayer:F1} holes={holes} (lake={holeWet} land={holeDry}) digs={otherDigs}px+{surfaceDigs}sf");
         }
         private void ClearLeakDebugMarkers()
         {
@@ -572,19 +572,19 @@ namespace Terraform.Patches
                 {
                     continue;
                 }
-                float distBetween = data.Heightmap.m_width * data.Heightmap.m_scale * 0.5f;
+                float halfWidth = data.Heightmap.m_width * data.Heightmap.m_scale * 0.5f;
                 Vector3 hmCenterWorld = data.Heightmap.transform.position;
-                float hmNegXWorld = hmCenterWorld.x - distBetween;
-                float hmNegZWorld = hmCenterWorld.z - distBetween;
+                float hmNegXWorld = hmCenterWorld.x - halfWidth;
+                float hmNegZWorld = hmCenterWorld.z - halfWidth;
                 foreach (var (cellX, cellZ) in HolePunchSystem.GetHoles(data.Heightmap))
                 {
                     int worldX = Mathf.FloorToInt(hmNegXWorld + cellX * data.Heightmap.m_scale);
                     int worldZ = Mathf.FloorToInt(hmNegZWorld + cellZ * data.Heightmap.m_scale);
                     float terrainHeight;
                     Heightmap.GetHeight(new Vector3(worldX + 0.5f, 0f, worldZ + 0.5f), out terrainHeight);
-                    bool wetH = terrainHeight < waterY;
+                    bool wet = terrainHeight < waterY;
                     float bedY = terrainHeight + 0.5f;
-                    SpawnDebugMarker(worldX + 0.5f, bedY, worldZ + 0.5f, SeamProbeDepth, wetH ? matWet : matDry);
+                    SpawnDebugMarker(worldX + 0.5f, bedY, worldZ + 0.5f, 0.4f, wet ? matWet : matDry);
                 }
             }
             foreach (Vector3 opening in _leakOpenings)
@@ -628,14 +628,14 @@ namespace Terraform.Patches
         }
         public static long ChunkKeyOfZone(int zoneX, int zoneZ)
         {
-            return ChunkKey(zoneX * 64 - PaintBandCount, zoneZ * 64 - PaintBandCount);
+            return ChunkKey(zoneX * 64 - 32, zoneZ * 64 - 32);
         }
         private static Vector3 ZoneCenterOf(long chunkKey, float y)
         {
             return new Vector3(
-                (float)((int)(chunkKey >> 32) + PaintBandCount),
+                (int)(chunkKey >> 32) + 32,
                 y,
-                (float)((int)chunkKey + PaintBandCount));
+                (int)chunkKey + 32);
         }
         private ChunkRenderData FindChunk(long chunkKey)
         {

@@ -168,7 +168,7 @@ namespace Terraform.Patches
 
         private static bool HasSolidAbove(ChunkRenderData data, Vector3 local)
         {
-            for (float y = local.y + 1f; y <= 64f; y += 1f)
+            for (float y = local.y + SolidAboveScanStep; y <= 64f; y += SolidAboveScanStep)
             {
                 if (SampleSdfTri(data.Chunk, local.x, y, local.z) < 0f)
                 {
@@ -198,7 +198,7 @@ namespace Terraform.Patches
                 return false;
             }
 
-            for (float rise = 0.05f; rise <= maxRise && local.y + rise <= 64f; rise += 0.05f)
+            for (float rise = AirScanStep; rise <= maxRise && local.y + rise <= 64f; rise += AirScanStep)
             {
                 if (SampleSdfTri(data.Chunk, local.x, local.y + rise, local.z) > 0f)
                 {
@@ -306,9 +306,9 @@ namespace Terraform.Patches
             }
 
             float localBase = data.MeshObject.transform.position.y;
-            float upper = center.y - radius - 1f;
-            float lower = center.y + radius + 1f;
-            return upper >= localBase && lower <= localBase + 64f;
+            float bottom = center.y - radius - 1f;
+            float top = center.y + radius + 1f;
+            return bottom >= localBase && top <= localBase + 64f;
         }
 
         #endregion
@@ -352,22 +352,22 @@ namespace Terraform.Patches
                 for (int vx = 0; vx <= 64; vx++)
                 {
                     float natY = heights[vz * stride + vx] + hmY;
-                    for (int vi = 0; vi <= 64; vi++)
+                    for (int vy = 0; vy <= 64; vy++)
                     {
-                        if (chunk.IsAltered(vx, vi, vz))
+                        if (chunk.IsAltered(vx, vy, vz))
                         {
                             preserved++;
                             continue;
                         }
 
                         // Signed distance to the natural surface: > 0 in air, < 0 inside rock.
-                        float section = Mathf.Clamp(baseY + vi - natY, -1f, 1f);
-                        if (section == 0f)
+                        float sdf = Mathf.Clamp(baseY + vy - natY, -1f, 1f);
+                        if (sdf == 0f)
                         {
-                            section = SeedSurfaceValue;
+                            sdf = SeedSurfaceValue;
                         }
 
-                        chunk.SetIntact(vx, vi, vz, section);
+                        chunk.SetIntact(vx, vy, vz, sdf);
                         seeded++;
                     }
                 }
@@ -477,7 +477,7 @@ namespace Terraform.Patches
             Vector3 localOrigin = data.MeshObject.transform.position;
 
             // -------------------------------------------------------
-            // 1. Marching cubes
+            // Marching cubes
             // -------------------------------------------------------
             System.Diagnostics.Stopwatch stopwatch =
                 VerboseLogs ? System.Diagnostics.Stopwatch.StartNew() : null;
@@ -535,7 +535,7 @@ namespace Terraform.Patches
             long vertDurationTicks = vertStopwatch?.ElapsedTicks ?? 0L;
 
             // -------------------------------------------------------
-            // 2.-4. Normals.
+            // Normals.
             // -------------------------------------------------------
             // Off-surface vertices use SDF normals; surface vertices sample the
             // heightmap normal by XZ, from the render-mesh lattice when available.
@@ -546,7 +546,7 @@ namespace Terraform.Patches
                 stats.NormalsFromRenderMesh);
 
             // -------------------------------------------------------
-            // 5. Filter triangles and sort them into paint submeshes.
+            // Filter triangles and sort them into paint submeshes.
             // -------------------------------------------------------
             System.Diagnostics.Stopwatch filterStopwatch =
                 VerboseLogs ? System.Diagnostics.Stopwatch.StartNew() : null;
@@ -869,15 +869,15 @@ namespace Terraform.Patches
             Vector3 n = new Vector3(dx, dy, dz);
             if (n.sqrMagnitude < 1e-8f)
             {
-                n = new Vector3(SeedSurfaceValue, 1f, SeedSurfaceValue);
+                n = new Vector3(0.001f, 1f, 0.001f);
             }
 
             Vector3 result = n.normalized;
 
-            if (Mathf.Abs(result.x) < SeedSurfaceValue && Mathf.Abs(result.z) < SeedSurfaceValue)
+            if (Mathf.Abs(result.x) < 0.001f && Mathf.Abs(result.z) < 0.001f)
             {
-                result.x = SeedSurfaceValue;
-                result.z = SeedSurfaceValue;
+                result.x = 0.001f;
+                result.z = 0.001f;
                 result.Normalize();
             }
 
@@ -930,7 +930,7 @@ namespace Terraform.Patches
                     continue;
                 }
 
-                int a = (int)(kv.Key >> PaintBandCount);
+                int a = (int)(kv.Key >> 32);
                 int b = (int)(kv.Key & uint.MaxValue);
                 if (meshData.OnTerrainSurface[a] || meshData.OnTerrainSurface[b])
                 {
@@ -950,7 +950,7 @@ namespace Terraform.Patches
 
         private static void CountEdgeUse(int a, int b, Dictionary<long, int> uses)
         {
-            long key = a < b ? ((long)a << PaintBandCount) | (uint)b : ((long)b << PaintBandCount) | (uint)a;
+            long key = a < b ? ((long)a << 32) | (uint)b : ((long)b << 32) | (uint)a;
             uses.TryGetValue(key, out int n);
             uses[key] = n + 1;
         }

@@ -27,7 +27,7 @@ namespace Terraform.Patches
 
         private void MarkNavDirty(float minX, float minZ, float maxX, float maxZ)
         {
-            Rect area = Rect.MinMaxRect(minX - 1f, minZ - 1f, maxX + 1f, maxZ + 1f);
+            Rect area = Rect.MinMaxRect(minX - NavDirtyMargin, minZ - NavDirtyMargin, maxX + NavDirtyMargin, maxZ + NavDirtyMargin);
             _navDirtyArea = _navDirty ? Rect.MinMaxRect(
                 Mathf.Min(_navDirtyArea.xMin, area.xMin), Mathf.Min(_navDirtyArea.yMin, area.yMin),
                 Mathf.Max(_navDirtyArea.xMax, area.xMax), Mathf.Max(_navDirtyArea.yMax, area.yMax)) : area;
@@ -37,7 +37,7 @@ namespace Terraform.Patches
 
         private void FlushNavDirty()
         {
-            if (!_navDirty || Time.time - _navDirtySince < 1f)
+            if (!_navDirty || Time.time - _navDirtySince < NavDirtyDebounce)
                 return;
 
             _navDirty = false;
@@ -89,7 +89,7 @@ namespace Terraform.Patches
                 clone.name = original.name + "_TerraformClone";
                 filter.sharedMesh = clone;
 
-                Vector3 plane = chunk.MeshObject.transform.position;
+                Vector3 origin = chunk.MeshObject.transform.position;
                 WaterRenderData data = new WaterRenderData
                 {
                     Volume = volume,
@@ -97,7 +97,7 @@ namespace Terraform.Patches
                     SurfaceFilter = filter,
                     OriginalSharedMesh = original,
                     ClonedMesh = clone,
-                    ChunkKey = ChunkKey(Mathf.RoundToInt(plane.x), Mathf.RoundToInt(plane.z))
+                    ChunkKey = ChunkKey(Mathf.RoundToInt(origin.x), Mathf.RoundToInt(origin.z))
                 };
 
                 _waters[id] = data;
@@ -171,7 +171,7 @@ namespace Terraform.Patches
                 cutter.BeginTriangle(a, b, c);
                 for (int cz = minCZ; cz <= maxCZ; cz++)
                 {
-                    float cellZ = minZ + cz * 0.5f;
+                    float cellZ = minZ + cz * PlaneStep;
                     int cx = minCX;
                     while (cx <= maxCX)
                     {
@@ -186,10 +186,10 @@ namespace Terraform.Patches
                             cx++;
 
                         cutter.AddPieceInside(
-                            minX + runStart * 0.5f,
+                            minX + runStart * PlaneStep,
                             cellZ,
-                            minX + cx * 0.5f,
-                            cellZ + 0.5f);
+                            minX + cx * PlaneStep,
+                            cellZ + PlaneStep);
                     }
                 }
             }
@@ -246,14 +246,14 @@ namespace Terraform.Patches
             if (point.y >= waterY || !TryGetChunkAt(point, out ChunkRenderData data) || data.Heightmap == null)
                 return false;
 
-            int ix = Mathf.RoundToInt(point.x / 0.5f);
-            int iz = Mathf.RoundToInt(point.z / 0.5f);
+            int ix = Mathf.RoundToInt(point.x / PlaneStep);
+            int iz = Mathf.RoundToInt(point.z / PlaneStep);
             long key = PlaneKey(ix, iz);
             if (!_floodedSamples.Contains(key) &&
-                ClassifyPlanePoint(data, GetHeightsArray(data.Heightmap), ix * 0.5f, iz * 0.5f, waterY) != PlaneSample.Lake)
+                ClassifyPlanePoint(data, GetHeightsArray(data.Heightmap), ix * PlaneStep, iz * PlaneStep, waterY) != PlaneSample.Lake)
                 return false;
 
-            for (float y = point.y; y < waterY; y += 0.5f)
+            for (float y = point.y; y < waterY; y += FloodColumnStep)
             {
                 if (!IsVoxelAir(new Vector3(point.x, y, point.z)))
                     return false;
@@ -272,8 +272,8 @@ namespace Terraform.Patches
 
             float waterY = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : NavSeaLevel;
             Vector3 origin = chunk.MeshObject.transform.position;
-            int originX = Mathf.RoundToInt(origin.x / 0.5f);
-            int originZ = Mathf.RoundToInt(origin.z / 0.5f);
+            int originX = Mathf.RoundToInt(origin.x / PlaneStep);
+            int originZ = Mathf.RoundToInt(origin.z / PlaneStep);
             ClassifyZonePlane(chunk, originX, originZ, waterY);
             ResolveZoneFlood(originX, originZ, waterY);
             chunk.WaterPlaneWet = (bool[])_planeWet.Clone();
@@ -286,8 +286,8 @@ namespace Terraform.Patches
             if (wet == null)
                 return false;
 
-            int x = Mathf.Clamp(Mathf.RoundToInt(local.x / 0.5f), 0, PlaneCells);
-            int z = Mathf.Clamp(Mathf.RoundToInt(local.z / 0.5f), 0, PlaneCells);
+            int x = Mathf.Clamp(Mathf.RoundToInt(local.x / PlaneStep), 0, PlaneCells);
+            int z = Mathf.Clamp(Mathf.RoundToInt(local.z / PlaneStep), 0, PlaneCells);
             return wet[z * PlaneSize + x];
         }
 
@@ -325,7 +325,7 @@ namespace Terraform.Patches
                 for (int x = 0; x < PlaneSize; x++)
                 {
                     int index = z * PlaneSize + x;
-                    _planeGrid[index] = ClassifyPlanePoint(chunk, heights, (originX + x) * 0.5f, (originZ + z) * 0.5f, waterY);
+                    _planeGrid[index] = ClassifyPlanePoint(chunk, heights, (originX + x) * PlaneStep, (originZ + z) * PlaneStep, waterY);
                     _planeWet[index] = _planeGrid[index] == PlaneSample.Lake;
                 }
             }
@@ -403,7 +403,7 @@ namespace Terraform.Patches
             if (!changed || inside)
                 return;
 
-            if (TryGetChunkAt(new Vector3(ix * 0.5f, 0f, iz * 0.5f), out ChunkRenderData owner))
+            if (TryGetChunkAt(new Vector3(ix * PlaneStep, 0f, iz * PlaneStep), out ChunkRenderData owner))
                 _floodChangedZones.Add(owner.Heightmap.GetInstanceID());
         }
 
@@ -418,7 +418,7 @@ namespace Terraform.Patches
             if (_foreignSamples.TryGetValue(key, out PlaneSample cached))
                 return cached;
 
-            Vector3 point = new Vector3(ix * 0.5f, waterY, iz * 0.5f);
+            Vector3 point = new Vector3(ix * PlaneStep, waterY, iz * PlaneStep);
             PlaneSample sample;
             if (TryGetChunkAt(point, out ChunkRenderData data) && data.Heightmap != null)
                 sample = ClassifyPlanePoint(data, GetHeightsArray(data.Heightmap), point.x, point.z, waterY);
@@ -547,17 +547,17 @@ namespace Terraform.Patches
 
         private bool OpensPassageUnderWater(Vector3 center, float reach, float waterY)
         {
-            float radius = reach + 1f;
+            float radius = reach + LeakCavityMargin;
             float bottomY = center.y - radius;
             float lowestOpenTop = float.PositiveInfinity;
             float highestRoofedTop = float.NegativeInfinity;
-            int steps = Mathf.CeilToInt(radius / 0.5f);
+            int steps = Mathf.CeilToInt(radius / LeakColumnSpacing);
             for (int dz = -steps; dz <= steps; dz++)
             {
                 for (int dx = -steps; dx <= steps; dx++)
                 {
-                    float ox = dx * 0.5f;
-                    float oz = dz * 0.5f;
+                    float ox = dx * LeakColumnSpacing;
+                    float oz = dz * LeakColumnSpacing;
                     float distSq = ox * ox + oz * oz;
                     if (distSq > radius * radius)
                         continue;
@@ -568,7 +568,7 @@ namespace Terraform.Patches
                         !TryFindAirRunBelowBed(data, column, bedY, bottomY, out int roofSteps, out float runTop, out float runBottom))
                         continue;
 
-                    if (roofSteps * LeakProbeStep >= 1f && runTop < waterY)
+                    if (roofSteps * LeakProbeStep >= LeakRoofThickness && runTop < waterY)
                         highestRoofedTop = Mathf.Max(highestRoofedTop, runTop);
                     else if (roofSteps == 0 && bedY < waterY && distSq <= reach * reach)
                         lowestOpenTop = Mathf.Min(lowestOpenTop, runBottom);
@@ -666,7 +666,7 @@ namespace Terraform.Patches
                 return;
 
             _wetCheckTimer += Time.deltaTime;
-            if (_wetCheckTimer < 0.5f)
+            if (_wetCheckTimer < WetCheckInterval)
                 return;
 
             _wetCheckTimer = 0f;
@@ -681,7 +681,7 @@ namespace Terraform.Patches
                 WaterStreamSolver.CellIndex(point.x),
                 WaterStreamSolver.CellIndex(point.z),
                 point.y);
-            return index >= 0 && point.y <= _streamSolver.Cells[index].FloorY + 0.5f;
+            return index >= 0 && point.y <= _streamSolver.Cells[index].FloorY + PoolWetHeight;
         }
 
         private bool IsUnderFall(Vector3 point)
