@@ -18,7 +18,7 @@ namespace Terraform.Tests
             return test;
         }
 
-        // J9: the game puts a player sunk more than 1 m under the terrain back on top, but not one in a dig.
+        // The game puts a player sunk more than 1 m under the terrain back on top, but not one in a dig.
         [Fact]
         public void UnderWorldCheckSparesPlayersInDigs()
         {
@@ -50,7 +50,7 @@ namespace Terraform.Tests
             Assert.True(roofed.IsBlocked());
         }
 
-        // J10: F4 digs at the crosshair only once Debug.DebugMode is on.
+        // F4 digs at the crosshair only once Debug.DebugMode is on.
         [Fact]
         public void F4DigsOnlyInDebugMode()
         {

@@ -25,7 +25,7 @@ namespace Terraform.Tests
 
         private static string[] Modes(string log) => Regex.Matches(log, @"Dig world=\S+ mode=(\w+)").Select(m => m.Groups[1].Value).ToArray();
 
-        // J3: the pickaxe opens a crater (heightmap holes, voxel mesh and collider, dirt paint, effects, stone), a swing
+        // The pickaxe opens a crater (heightmap holes, voxel mesh and collider, dirt paint, effects, stone), a swing
         // into it deepens it through the voxel mesh's IDestructible, and a dig over a zone border changes both chunks.
         [Fact]
         public void PickaxeDigsCraterThenDeepensIt()
@@ -58,7 +58,7 @@ namespace Terraform.Tests
             Assert.Contains("[carve-surface] hm=Terrain (1,0)", test.Log);
         }
 
-        // J4: hoe ops go through the TerrainOp.Awake patch: raise grows a voxel mound on the aimed surface the ghost
+        // Hoe ops go through the TerrainOp.Awake patch: raise grows a voxel mound on the aimed surface the ghost
         // recorded, level and smooth work the voxel field, and paint in a tunnel goes onto its underground surfaces.
         [Fact]
         public void HoeRaisesLevelsSmoothsAndPaintsUnderground()

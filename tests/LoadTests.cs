@@ -10,7 +10,7 @@ namespace Terraform.Tests
 {
     public class LoadTests
     {
-        // J1: loading as BepInEx does binds the config and applies every patch class in src/.
+        // Loading as BepInEx does binds the config and applies every patch class in src/.
         [Fact]
         public void PluginLoadAppliesEveryPatchClass()
         {
@@ -31,7 +31,7 @@ namespace Terraform.Tests
             Assert.All(patchClasses, t => Assert.Contains(t, applied));
         }
 
-        // J2: the world start registers the bucket, its recipe, the zone and placed-water prefabs, and builds a chunk per zone.
+        // The world start registers the bucket, its recipe, the zone and placed-water prefabs, and builds a chunk per zone.
         [Fact]
         public void WorldStartRegistersItemsAndBuildsChunks()
         {

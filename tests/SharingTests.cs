@@ -23,7 +23,7 @@ namespace Terraform.Tests
             return zone;
         }
 
-        // J5: a dig's zone is flushed by the world save and the reloaded chunk is rebuilt from it with the same voxels.
+        // A dig's zone is flushed by the world save and the reloaded chunk is rebuilt from it with the same voxels.
         [Fact]
         public void DigSurvivesSaveAndReload()
         {

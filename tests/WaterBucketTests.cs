@@ -19,7 +19,7 @@ namespace Terraform.Tests
         private static void Begin(long bucket, BucketAction action, ZDOID area, Vector3 point) =>
             ZRoutedRpc.instance.InvokeRoutedRPC(BucketLedger.BeginRpc, bucket, (int)action, area, point);
 
-        // J6: fill at the lake, pour into a dug crater, the placed water floats stones, keeps its level over a reload,
+        // Fill at the lake, pour into a dug crater, the placed water floats stones, keeps its level over a reload,
         // wets the player standing in it, and can be collected again.
         [Fact]
         public void BucketFillsAtTheLakePoursIntoACraterAndCollectsAgain()
