@@ -456,8 +456,8 @@ namespace Terraform.Patches
         private void BuildVoxelMesh(ChunkRenderData data)
         {
             _waterStreamsDirty = true;
-            Func<long, float> toMs = (long dk) =>
-                (float)(dk * 1000.0 / System.Diagnostics.Stopwatch.Frequency);
+            Func<long, float> toMs = (long ticks) =>
+                (float)(ticks * 1000.0 / System.Diagnostics.Stopwatch.Frequency);
 
             // Skip an empty chunk before fetching the heights.
             List<float> heights = data.Chunk != null ? GetHeightsArray(data.Heightmap) : null;
@@ -484,7 +484,7 @@ namespace Terraform.Patches
 
             MeshingInput input = BuildMeshingInput(data, heights, localOrigin);
             MeshData meshData = MarchingCubesMesher.Build(data.Chunk, input);
-            long mcDk = stopwatch?.ElapsedTicks ?? 0L;
+            long mcDurationTicks = stopwatch?.ElapsedTicks ?? 0L;
 
             data.Mesh.Clear();
             if (meshData.Vertices.Count == 0)
@@ -615,7 +615,7 @@ namespace Terraform.Patches
             if (VerboseLogs)
             {
                 DebugLog(
-                    $"[perf] RebuildMesh mc={toMs(mcDk):F1}ms " +
+                    $"[perf] RebuildMesh mc={toMs(mcDurationTicks):F1}ms " +
                     $"samp={toMs(vertDurationTicks):F1}ms filt={toMs(filtDurationTicks):F1}ms " +
                     $"tris={sorter.Surface.Count / 3}");
                 stats.OpenEdges = CountOpenEdges(meshData);

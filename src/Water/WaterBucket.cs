@@ -207,11 +207,11 @@ namespace Terraform.Patches
                 }
 
                 Matrix4x4 toModel = root.worldToLocalMatrix * filter.transform.localToWorldMatrix;
-                Bounds mesh = filter.sharedMesh.bounds;
+                Bounds meshBounds = filter.sharedMesh.bounds;
                 for (int corner = 0; corner < 8; corner++)
                 {
                     Vector3 sign = new Vector3((corner & 1) == 0 ? -1f : 1f, (corner & 2) == 0 ? -1f : 1f, (corner & 4) == 0 ? -1f : 1f);
-                    Vector3 point = toModel.MultiplyPoint3x4(mesh.center + Vector3.Scale(mesh.extents, sign));
+                    Vector3 point = toModel.MultiplyPoint3x4(meshBounds.center + Vector3.Scale(meshBounds.extents, sign));
                     if (any)
                     {
                         bounds.Encapsulate(point);
