@@ -287,7 +287,7 @@ namespace Terraform.Network
             VoxelZone winner = Precedes(_view.GetZDO().m_uid, existing._view.GetZDO().m_uid) ? this : existing;
             VoxelZone loser = winner == this ? existing : this;
             Zones[ChunkKey] = winner;
-            if (loser._dirty && loser.IsOwner) loser.Save(); // before the winner's state replaces its digs here
+            loser.SaveIfDirty(); // before the winner's state replaces its digs here
             loser._retire = true;
         }
 
